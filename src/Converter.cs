@@ -1,0 +1,525 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using System.Globalization;
+using System.Drawing;
+using AirMediaServer;
+
+/// <summary>
+/// Runs ffmpeg with its MPEG-TS output on stdout and a segmenter that reads its stdin, and a worker
+/// thread copies one into the other. If either process exits, the whole converter is disposed, and
+/// the handlers added with AddDisposeHandler are notified.
+/// </summary>
+public sealed class Converter : IDisposable
+{
+    private Process segmenterProcess = null;
+    private Process ffMpegProcess = null;
+
+    private string ffmpeg;
+    private string segmenter;
+
+    private string adapterName;
+    private string adapterHorizontalResolutions;
+    private int audioFormat;
+    private string segmentsGuid;
+    private int segmentsStartIndex;
+    private int segmentsEndIndex;
+
+    private Thread thread;
+    private ConverterCallback conversionEnded;
+    private int totalBitrate;
+    private string outputDirectory;
+    private int workerCount;
+    private DateTime lastActivity;
+    private string requestTag;
+    private string clientTag;
+    private string inputPath;
+    private int encodingQuality;
+
+    public Converter(string inMediaPath, string inAdapterName, string inAdapterHorizontalResolutions, int inAudioFormat, string inSegmentsGuid, string inOutputDirectory, int inSegmentsStartIndex, int inPriority, int inSegmentsEndIndex, int inTotalBitrate, string inRequestTag, string inClientTag)
+    {
+        SetClientTag(inClientTag);
+        SetRequestTag(inRequestTag);
+        SetInputPath(inMediaPath);
+        adapterName = inAdapterName;
+        adapterHorizontalResolutions = inAdapterHorizontalResolutions;
+        audioFormat = inAudioFormat;
+        segmentsStartIndex = inSegmentsStartIndex;
+        SetEncodingQuality(inPriority);
+        segmentsGuid = inSegmentsGuid;
+        segmentsEndIndex = inSegmentsEndIndex;
+        thread = null;
+        SetTotalBitrate(inTotalBitrate);
+        ffmpeg = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "lib", "ffmpeg.exe");
+        segmenter = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "lib", "segmenter.exe");
+        SetLastActivity(DateTime.Now);
+        segmenterProcess = null;
+        ffMpegProcess = null;
+        // inPriority is used a second time here. This worker count becomes the segmenter's last
+        // argument, so it has to be set before LaunchSegmenter runs.
+        SetWorkerCount(inPriority);
+        SetOutputDirectory(inOutputDirectory);
+        // A failure to create the directory is swallowed. Both launches still use it as the
+        // working directory, and Process.Start throws when that directory is missing, which leaves
+        // the process field null.
+        if (!Directory.Exists(GetOutputDirectory()))
+        {
+            try
+            {
+                Directory.CreateDirectory(GetOutputDirectory());
+            }
+            catch
+            {
+            }
+        }
+        // Both processes must be started before the worker thread runs, because its first pass
+        // stops as soon as either field is null or has exited.
+        LaunchSegmenter();
+        LaunchFfMpeg();
+
+        int workerThreads, completionPortThreads;
+        ThreadPool.GetAvailableThreads(out workerThreads, out completionPortThreads);
+        App.GetAppTracer().TraceInformation("conversion ready to be scheduled: {0}, {1}", workerThreads, completionPortThreads);
+
+        // This is a foreground thread by default, so it keeps the application alive until the loop
+        // ends or Dispose aborts it. RunWorker ignores the state argument and works on this
+        // instance.
+        Thread ourThread = new Thread(new ParameterizedThreadStart(RunWorker));
+        ourThread.Start(this);
+    }
+
+    internal int GetTotalBitrate()
+    {
+        return totalBitrate;
+    }
+
+    internal void SetTotalBitrate(int value)
+    {
+        totalBitrate = value;
+    }
+
+    public string GetOutputDirectory()
+    {
+        return outputDirectory;
+    }
+
+    internal void SetOutputDirectory(string value)
+    {
+        outputDirectory = value;
+    }
+
+    public int GetWorkerCount()
+    {
+        return workerCount;
+    }
+
+    internal void SetWorkerCount(int value)
+    {
+        workerCount = value;
+    }
+
+    public DateTime GetLastActivity()
+    {
+        return lastActivity;
+    }
+
+    internal void SetLastActivity(DateTime value)
+    {
+        lastActivity = value;
+    }
+
+    public string GetRequestTag()
+    {
+        return requestTag;
+    }
+
+    internal void SetRequestTag(string value)
+    {
+        requestTag = value;
+    }
+
+    public string GetClientTag()
+    {
+        return clientTag;
+    }
+
+    internal void SetClientTag(string value)
+    {
+        clientTag = value;
+    }
+
+    public string GetInputPath()
+    {
+        return inputPath;
+    }
+
+    internal void SetInputPath(string value)
+    {
+        inputPath = value;
+    }
+
+    /// <summary>
+    /// This add is lock-free. If another thread swapped the delegate between the read and
+    /// CompareExchange, the loop rereads and tries again, so concurrent adds and removes are not
+    /// lost.
+    /// </summary>
+    public void AddDisposeHandler(ConverterCallback handler)
+    {
+        ConverterCallback current = conversionEnded;
+        ConverterCallback previous;
+        do
+        {
+            previous = current;
+            ConverterCallback combined = (ConverterCallback)Delegate.Combine(previous, handler);
+            current = Interlocked.CompareExchange(ref conversionEnded, combined, previous);
+        } while (!object.ReferenceEquals(current, previous));
+    }
+
+    /// <summary>
+    /// This uses the same compare-and-swap retry as AddDisposeHandler. Removing a handler that was
+    /// never added leaves the delegate unchanged.
+    /// </summary>
+    public void RemoveDisposeHandler(ConverterCallback handler)
+    {
+        ConverterCallback current = conversionEnded;
+        ConverterCallback previous;
+        do
+        {
+            previous = current;
+            ConverterCallback remaining = (ConverterCallback)Delegate.Remove(previous, handler);
+            current = Interlocked.CompareExchange(ref conversionEnded, remaining, previous);
+        } while (!object.ReferenceEquals(current, previous));
+    }
+
+    public void RunWorker(object state)
+    {
+        // The thread is kept so Dispose can abort it.
+        this.thread = Thread.CurrentThread;
+        _ThreadProc(this);
+    }
+
+    void LaunchSegmenter()
+    {
+        // The arguments are "-", then the end index, the quoted guid and the worker count; for
+        // example end 120, guid g and 2 workers give: - 120 "g" 2. Stdin is redirected because the
+        // worker thread writes ffmpeg's stream into it.
+        string arguments = string.Format(CultureInfo.InvariantCulture, "- {0} \"{1}\" {2}", segmentsEndIndex, segmentsGuid, GetWorkerCount());
+        Debug.WriteLine(string.Format(CultureInfo.InvariantCulture, "Launching segmenter with options: {0}", arguments));
+        App.GetAppTracer().TraceEvent(TraceEventType.Start, 0, "Launching Segmenter");
+        ProcessStartInfo info = new ProcessStartInfo(segmenter, arguments);
+        info.UseShellExecute = false;
+        info.CreateNoWindow = true;
+        info.LoadUserProfile = false;
+        info.RedirectStandardInput = true;
+        info.RedirectStandardOutput = true;
+        info.RedirectStandardError = true;
+        info.WorkingDirectory = GetOutputDirectory();
+
+        try
+        {
+            if (segmenterProcess != null)
+            {
+                try
+                {
+                    App.GetAppTracer().TraceEvent(TraceEventType.Error, 0, "Terminating an older segmenter instace");
+                    segmenterProcess.Kill();
+                    segmenterProcess.Close();
+                    segmenterProcess.Dispose();
+                    segmenterProcess = null;
+                }
+                catch
+                {
+                }
+            }
+
+            // If Start throws, the field keeps its null value and the worker loop ends on its
+            // first check.
+            segmenterProcess = Process.Start(info);
+            segmenterProcess.Exited += new EventHandler(SegmenterExited);
+            // Lines from both stdout and stderr refresh the last activity time, and progress lines
+            // starting with "frame=" are not traced.
+            segmenterProcess.ErrorDataReceived += new DataReceivedEventHandler(converterProcess_DataReceived);
+            segmenterProcess.OutputDataReceived += new DataReceivedEventHandler(converterProcess_DataReceived);
+            segmenterProcess.BeginErrorReadLine();
+            segmenterProcess.BeginOutputReadLine();
+            segmenterProcess.EnableRaisingEvents = true;
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// Returns (0, 0) when the source already fits the screen, and LaunchFfMpeg reads that as "no
+    /// -s option". For example, a 2000x1000 source with a 960 maximum width gives 960x480. The
+    /// aspect ratio is kept, and odd results are rounded up to even.
+    /// </summary>
+    private Size CalculateDownscaleSize()
+    {
+        Size dims = MediaFormats.GetScreenSize(adapterName, adapterHorizontalResolutions, true);
+        ImageDimensions info = MediaFormats.GetVideoSource(GetInputPath(), adapterName);
+        int width = (int)info.GetWidth();
+
+        // For adapter names containing "Bada", in any case, the native width replaces the reported
+        // one.
+        if (adapterName.IndexOf("Bada", StringComparison.InvariantCultureIgnoreCase) != -1)
+        {
+            info.SetWidth(info.GetNativeWidth());
+            width = (int)info.GetNativeWidth();
+        }
+        int height = (int)info.GetHeight();
+
+        // If it doesn't define a width or height, make it maximum.
+        if (info.GetWidth() == 0)
+        {
+            // A zero dimension becomes the maximum, so on its own it never causes scaling.
+            info.SetWidth(dims.Width);
+        }
+        if (info.GetHeight() == 0)
+        {
+            info.SetHeight(dims.Height);
+        }
+
+        // If the input is wider than the maximum, scale to fit it.
+        if (info.GetWidth() > dims.Width)
+        {
+            width = dims.Width;
+            height = (int)(width / (info.GetWidth() / info.GetHeight()));
+
+            // Make sure height is even
+            if (height % 2 != 0)
+            {
+                // libx264 needs even frame sizes for 4:2:0 video, so this may add one pixel; for
+                // example 359 becomes 360.
+                height++;
+            }
+        }
+        else if (info.GetHeight() > dims.Height)
+        {
+            // Scale to resize vertically
+            height = dims.Height;
+            // Width fitting takes priority, so this branch runs only when the width already fits.
+            width = (int)(height * (info.GetWidth() / info.GetHeight()));
+
+            // Make sure width is even
+            if (width % 2 != 0)
+            {
+                width++;
+            }
+        }
+        else
+        {
+            // No need to resize.
+            return new Size(0, 0);
+        }
+
+        return new Size(width, height);
+    }
+
+    void LaunchFfMpeg()
+    {
+        Size dims = CalculateDownscaleSize();
+
+        string scalingOptions;
+        if (dims.Width != 0)
+        {
+            scalingOptions = string.Format(CultureInfo.InvariantCulture, "-s {0}x{1} -qscale 1", dims.Width, dims.Height);
+        }
+        else
+        {
+            scalingOptions= string.Empty;
+        }
+
+        // Stream maps are added only when both a video and an audio index are known; otherwise
+        // ffmpeg's default stream selection applies.
+        ImageDimensions info = MediaFormats.GetVideoSource(GetInputPath(), adapterName);
+        string streamMaps = string.Empty;
+        if (info.GetAudioStreamIndex() != -1 && info.GetVideoStreamIndex() != -1)
+        {
+            // Valid media has video first, audio 2nd
+            streamMaps = string.Format(CultureInfo.InvariantCulture, " -map 0:{0} -map 0:{1}", info.GetVideoStreamIndex(), info.GetAudioStreamIndex());
+        }
+
+        // A max core setting of zero means one encoder thread.
+        int threadCount = RegistrySettings.GetInstance().GetMaxCore();
+        if (threadCount == 0)
+        {
+            threadCount = 1;
+        }
+        // 192 kbit/s of the total is reserved for audio. -bt gets the rest and -b gets 80% of it;
+        // for example a total of 1192 gives -bt 1000k and -b 800k, and 1193 gives -b 800.8k with
+        // an invariant decimal point. The trailing "-" sends the stream to stdout, and -async is 0
+        // for audio-only input. Audio format 1 uses 160k for audio-only input and 64k otherwise,
+        // format 0 uses 160k, and any other value uses 100k; with no audio stream, -an is passed.
+        string arguments = string.Format(CultureInfo.InvariantCulture, "-analyzeduration 100000000 -async {8} -ss {0} -i \"{1}\" -threads {2} -flags2 +fast -flags +loop -g 30 -keyint_min 1 -bf 0 -b_strategy 0 -cmp +chroma -deblockalpha 0 -deblockbeta 0 -refs 1 -coder 0 -me_range 16 -subq 5 -partitions +parti4x4+parti8x8+partp8x8 -trellis 0 -sc_threshold 40 -i_qfactor 0.71 -qcomp 0.6 -y -f mpegts -vcodec libx264 -bufsize 1024k -bt {3}k -b {4}k {5} {6} -qmax 48 -qmin 2 {7}-",
+            segmentsStartIndex,
+            GetInputPath(),
+            threadCount,
+            GetTotalBitrate() - 192,
+            ((GetTotalBitrate() - 192) * 0.8),
+            scalingOptions,
+            streamMaps,
+            info.GetAudioStreamIndex() == -1 ? "-an " : string.Format(CultureInfo.InvariantCulture, "-acodec aac -strict experimental -ab {0}k -ar 48000 -ac 2 ", (audioFormat == 1) ? (info.GetVideoStreamIndex() == -1 ? 160 : 64) : (audioFormat == 0) ? 160 : 100),
+            info.GetVideoStreamIndex() == -1 ? 0 : 1);
+
+        Debug.WriteLine(string.Format(CultureInfo.InvariantCulture, "Launching FFMpeg with command line: {0}", arguments));
+
+        ProcessStartInfo info2 = new ProcessStartInfo(ffmpeg, arguments);
+        info2.UseShellExecute = false;
+        info2.CreateNoWindow = true;
+        info2.LoadUserProfile = false;
+        // Stdout is not read asynchronously because the worker thread copies it as raw bytes, and
+        // mixing BeginOutputReadLine with that stream read throws.
+        info2.RedirectStandardInput = false;
+        info2.RedirectStandardOutput = true;
+        info2.RedirectStandardError = true;
+        info2.WorkingDirectory = GetOutputDirectory();
+
+        try
+        {
+            if (ffMpegProcess != null)
+            {
+                try
+                {
+                    App.GetAppTracer().TraceEvent(TraceEventType.Error, 0, "Terminating an older ffMpeg instace");
+                    ffMpegProcess.Kill();
+                    ffMpegProcess.Close();
+                    ffMpegProcess.Dispose();
+                    ffMpegProcess = null;
+                }
+                catch
+                {
+                }
+            }
+
+            ffMpegProcess = Process.Start(info2);
+            ffMpegProcess.Exited += new EventHandler(ffMpegProcess_Exited);
+            // Stderr lines refresh the activity time and are traced, except progress lines
+            // starting with "frame=".
+            ffMpegProcess.ErrorDataReceived += new DataReceivedEventHandler(delegate(object sender, DataReceivedEventArgs e)
+            {
+                SetLastActivity(DateTime.Now);
+                if (e.Data != null && !e.Data.StartsWith("frame="))
+                    App.GetTranscodingTracer().TraceEvent(TraceEventType.Information, 0, "ffMPEG: {0}", e.Data);
+            });
+            ffMpegProcess.BeginErrorReadLine();
+            ffMpegProcess.EnableRaisingEvents = true;
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// CopyTo returns only when ffmpeg's stdout ends or a read or write fails. Exceptions are
+    /// swallowed, and the loop retries every 250 ms until either process is missing or has exited.
+    /// </summary>
+    void _ThreadProc(object cs)
+    {
+        Converter cc = (Converter)cs;
+        while (true)
+        {
+            try
+            {
+                // Check to see if our segmenter has stopped working, stop if so.
+                if (cc.segmenterProcess == null || cc.segmenterProcess.HasExited)
+                {
+                    break;
+                }
+                // Check to see if our ffmpeg instance has stopped working, stop if so.
+                if (cc.ffMpegProcess == null || cc.ffMpegProcess.HasExited)
+                {
+                    break;
+                }
+
+                // Indicate the we've done something.
+                cc.SetLastActivity(DateTime.Now);
+
+                // Feed segmenter with ffmpeg
+                cc.ffMpegProcess.StandardOutput.BaseStream.CopyTo(cc.segmenterProcess.StandardInput.BaseStream);
+
+                // Check to see if our ffmpeg or segmenter instance has stopped working, stop if so.
+                if (cc.ffMpegProcess == null || cc.ffMpegProcess.HasExited || cc.segmenterProcess == null || cc.segmenterProcess.HasExited)
+                {
+                    break;
+                }
+            }
+            catch
+            {
+            }
+            Thread.Sleep(250);
+        }
+    }
+
+    private void converterProcess_DataReceived(object sender, DataReceivedEventArgs e)
+    {
+        SetLastActivity(DateTime.Now);
+        if (e.Data != null && !e.Data.StartsWith("frame="))
+            App.GetTranscodingTracer().TraceEvent(TraceEventType.Information, 0, "Converter: {0}", e.Data);
+    }
+
+    void SegmenterExited(object sender, EventArgs e)
+    {
+        // quit if the segmenter quit.
+        Dispose();
+    }
+
+    void ffMpegProcess_Exited(object sender, EventArgs e)
+    {
+        // quit if ffmpeg quit.
+        Dispose();
+    }
+
+    /// <summary>
+    /// Handlers run first, while the process fields are still set. Each Exited handler is detached
+    /// before Kill, so killing that process here does not re-enter Dispose through its own event.
+    /// Every step has its own try so that one failure does not skip the rest, and WaitForExit is
+    /// capped at 5 seconds.
+    /// </summary>
+    public void Dispose()
+    {
+        if (conversionEnded != null)
+        {
+            conversionEnded(this);
+        }
+        // Kill ffmpeg
+        if (ffMpegProcess != null)
+        {
+            App.GetAppTracer().TraceEvent(TraceEventType.Stop, 0, "Stopping ffMPEG for {0}", segmentsGuid);
+            try { ffMpegProcess.Exited -= new EventHandler(ffMpegProcess_Exited); if (!ffMpegProcess.HasExited) { ffMpegProcess.Kill(); } } catch { }
+            try { if (!ffMpegProcess.HasExited) { ffMpegProcess.WaitForExit(5000); } } catch { }
+            try {ffMpegProcess.Close(); } catch { }
+            try {ffMpegProcess.Dispose(); } catch { }
+            ffMpegProcess = null;
+        }
+        // Kill segmenter
+        if (segmenterProcess != null)
+        {
+            App.GetAppTracer().TraceEvent(TraceEventType.Stop, 0, "Stopping segmenter for {0}", segmentsGuid);
+            try { segmenterProcess.Exited -= new EventHandler(SegmenterExited);if (!segmenterProcess.HasExited) { segmenterProcess.Kill(); } } catch { }
+            try { if (!segmenterProcess.HasExited) { segmenterProcess.WaitForExit(5000); } } catch { }
+            try { segmenterProcess.Close(); } catch { }
+            try { segmenterProcess.Dispose(); } catch { }
+            segmenterProcess = null;
+        }
+        //halt this thread
+        try { if (thread != null) { thread.Abort(); thread = null; } }
+        catch { }
+
+        // Garbage Collect all the process handlers that weren't caught by our proper shutdown code.
+        GC.Collect();
+    }
+
+    public int GetEncodingQuality()
+    {
+        return encodingQuality;
+    }
+
+    public void SetEncodingQuality(int value)
+    {
+        encodingQuality = value;
+    }
+}
