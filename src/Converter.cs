@@ -33,6 +33,7 @@ public sealed class Converter : IDisposable
     private int totalBitrate;
     private string outputDirectory;
     private int workerCount;
+    private int lastSegmentIndex;
     private DateTime lastActivity;
     private string requestTag;
     private string clientTag;
@@ -61,6 +62,7 @@ public sealed class Converter : IDisposable
         // inPriority is used a second time here. This worker count becomes the segmenter's last
         // argument, so it has to be set before LaunchSegmenter runs.
         SetWorkerCount(inPriority);
+        LastSegmentIndex(inPriority);
         SetOutputDirectory(inOutputDirectory);
         // A failure to create the directory is swallowed. Both launches still use it as the
         // working directory, and Process.Start throws when that directory is missing, which leaves
@@ -119,6 +121,19 @@ public sealed class Converter : IDisposable
     internal void SetWorkerCount(int value)
     {
         workerCount = value;
+    }
+
+    /// <summary>
+    /// The highest segment index requested so far; it starts at the first segment index.
+    /// </summary>
+    internal int LastSegmentIndex()
+    {
+        return lastSegmentIndex;
+    }
+
+    internal void LastSegmentIndex(int value)
+    {
+        lastSegmentIndex = value;
     }
 
     public DateTime GetLastActivity()

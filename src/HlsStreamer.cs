@@ -85,7 +85,7 @@ internal sealed class HlsStreamer {
 						if (diff >= 0 && diff <= 6) {
 							// ok, normal delay in transcoding, allow a grace period here
 							DateTime now = DateTime.Now;
-							TimeSpan timeDiff = now.Subtract(converter.LastRequestDateTime());
+							TimeSpan timeDiff = now.Subtract(converter.GetLastActivity());
 							if (timeDiff.TotalSeconds > 30) {
 								break;
 							}
@@ -148,7 +148,7 @@ internal sealed class HlsStreamer {
 				if (diff >= 0
 					&& index - converter.LastSegmentIndex() <= 6) {
 					DateTime now = DateTime.Now;
-					TimeSpan timeDiff = now.Subtract(converter.LastRequestDateTime());
+					TimeSpan timeDiff = now.Subtract(converter.GetLastActivity());
 					if (timeDiff.TotalSeconds <= 30) {
 						App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Converter exists for user. {0}, index: {1}@{2}, wait: {3}", path, index, httpBitrate, trackRequested);
 						restartTranscode = false;
@@ -176,7 +176,7 @@ internal sealed class HlsStreamer {
 			// Starts encoding at (index - 1) * 5 seconds, so index 1 begins at 0 s, and produces
 			// segments numbered from index onward.
 			Converter converter = new Converter(fileKey, clientUserAgent, deviceUserAgent, hlsVersion, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
-			converter.OnEnd(new ConverterCallback(this.ConversionEndedHandler));
+			converter.AddDisposeHandler(new ConverterCallback(this.ConversionEndedHandler));
 			this.AddConverter(converter);
 		}
 		if (trackRequested) {
@@ -189,8 +189,8 @@ internal sealed class HlsStreamer {
 
 	private void ConversionEndedHandler(Converter converter) {
 		ConverterKey info = new ConverterKey();
-		info.SetUniqueID(converter.GetUniqueID());
-		info.SetBitRate(converter.GetBitRate());
+		info.SetUniqueID(converter.GetRequestTag());
+		info.SetBitRate(converter.GetTotalBitrate());
 		RemoveConverters(info, null, false);
 	}
 
@@ -263,13 +263,13 @@ internal sealed class HlsStreamer {
 
 	internal void AddConverter(Converter converter) {
 		ConverterKey info = new ConverterKey();
-		info.SetBitRate(converter.GetBitRate());
-		info.SetUniqueID(converter.GetUniqueID());
+		info.SetBitRate(converter.GetTotalBitrate());
+		info.SetUniqueID(converter.GetRequestTag());
 		lock (userConverters) {
 			userConverters[info.GetKey()] = converter;
 		}
 		lock (userConvertersKeyMaps) {
-			userConvertersKeyMaps[converter.GetClientIPAddress()] = info;
+			userConvertersKeyMaps[converter.GetClientTag()] = info;
 		}
 	}
 
@@ -306,7 +306,7 @@ internal sealed class HlsStreamer {
 
 	{
 		Converter converter = state as Converter;
-		string path = converter.GetOutputPath();
+		string path = converter.GetOutputDirectory();
 		try {
 			if (RegistrySettings.GetInstance().GetDeleteTranscodedFiles()) {
 				// delete all temporary files
@@ -339,7 +339,7 @@ internal sealed class HlsStreamer {
 
 	{
 		Converter converter = state as Converter;
-		converter.GetOutputPath();
+		converter.GetOutputDirectory();
 		try {
 			converter.Dispose();
 		}
@@ -431,8 +431,8 @@ internal sealed class HlsStreamer {
 			if (key.StartsWith(bitrateAndUID)) {
 				Converter converter = userConverters[key];
 				info = new ConverterKey();
-				info.SetBitRate(converter.GetBitRate());
-				info.SetUniqueID(converter.GetUniqueID());
+				info.SetBitRate(converter.GetTotalBitrate());
+				info.SetUniqueID(converter.GetRequestTag());
 				break;
 			}
 		}

@@ -372,7 +372,7 @@ public sealed class MediaFormats
         List<string> allFilesInDirectory;
         try
         {
-            allFilesInDirectory = DirectoryScanner.GetDirectoryFileList(folderPath);
+            allFilesInDirectory = DirectoryScanner.ListFiles(folderPath);
             return allFilesInDirectory.Where(
                 s =>
                 !Path.GetFileName(s).StartsWith(".")

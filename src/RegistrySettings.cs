@@ -170,7 +170,7 @@ internal sealed class RegistrySettings {
 		foreach (string valueName in valueNames) {
 			RegistryKey key = regshare.OpenSubKey(valueName);
 			MediaEntry share = new MediaEntry();
-			share.SetGUID(valueName);
+			share.SetGuid(valueName);
 			share.FolderPath = (string) key.GetValue("path");
 			// Assumes shareType was stored as a DWORD; a missing or differently typed value throws
 			// here.

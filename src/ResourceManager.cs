@@ -190,4 +190,18 @@ sealed class DirectoryScanner
         folders.Sort();
         return folders;
     }
+
+    /// <summary>
+    /// Every file below the folder, its subfolders' files included, found with ListFiles and
+    /// ListDirectories.
+    /// </summary>
+    internal static List<string> GetFilesRecursively(string directory)
+    {
+        List<string> files = ListFiles(directory);
+        foreach (string folder in ListDirectories(directory))
+        {
+            files.AddRange(GetFilesRecursively(folder));
+        }
+        return files;
+    }
 }

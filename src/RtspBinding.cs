@@ -23,7 +23,7 @@ internal sealed class RtspBinding : System.ServiceModel.WebHttpBinding
         BindingElementCollection elements = base.CreateBindingElements();
         // Index 1 is assumed to hold the HTTP transport element; the cast throws if the base
         // binding ever orders its elements differently.
-        elements[1] = new HttpTransportBindingElementInternal((HttpTransportBindingElement)elements[1]);
+        elements[1] = new RtspBindingElement((HttpTransportBindingElement)elements[1]);
         return elements;
     }
 

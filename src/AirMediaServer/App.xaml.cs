@@ -234,7 +234,7 @@ namespace AirMediaServer
             {
                 if (RegistrySettings.GetInstance().GetEnablePortForwarding())
                 {
-                    PortMapper.GetInstance().AddPortMapping((ushort)RegistrySettings.GetInstance().Port);
+                    PortMapper.GetInstance().EnablePortMapping((ushort)RegistrySettings.GetInstance().Port);
                 }
             }
             catch (Exception ex)
@@ -260,10 +260,10 @@ namespace AirMediaServer
                 var ams = Path.Combine(Path.GetTempPath(), "AMS");
                 try
                 {
-                    var dirs = DirectoryScanner.GetDirectories(ams);
+                    var dirs = DirectoryScanner.ListDirectories(ams);
                     foreach (var dir in dirs)
                     {
-                        var files = DirectoryScanner.GetFiles(dir);
+                        var files = DirectoryScanner.ListFiles(dir);
                         foreach (var origName in files)
                         {
                             var fileName = Path.GetFileName(origName);
@@ -304,6 +304,9 @@ namespace AirMediaServer
             {
                 // Tell the application we started
                 App.appTracer.TraceEvent(TraceEventType.Start, 0, "AirMediaServer started");
+
+                // The services read the shares from this list, so it is filled before the hosts open.
+                RegistrySettings.GetInstance().LoadShares();
 
                 // Create ServiceHosts
                 Type browseServiceTipe = typeof(Service.BrowseService);
@@ -422,7 +425,7 @@ namespace AirMediaServer
             {
                 // Always called, even when forwarding was disabled or failed; any error is
                 // swallowed.
-                PortMapper.GetInstance().RemovePortMapping();
+                PortMapper.GetInstance().DisablePortMapping();
             }
             catch (Exception ex)
             {

@@ -61,7 +61,7 @@ namespace AirMediaServer.Model
         [DataMember]
         public int ItemCount {
             get {
-                if ( FileType == (int)MediaType.Directory && ShareType == AirMediaServer.Model.ShareType.File && itemCount == -1) {
+                if ( FileType == (int)MediaType.Directory && ShareType == AirMediaServer.Model.ShareType.Folder && itemCount == -1) {
                     // Items at index 0 to 6 are counted right away on the calling thread; later
                     // items are queued to the thread pool and return -1 until the count is done.
                     if (Index < 7) {
@@ -88,7 +88,7 @@ namespace AirMediaServer.Model
             var item = a as FileSystemItem;
             try {
                 item.ItemCount = 0
-                    + DirectoryScanner.GetContentsOfDirectory(item.FilePath).Count
+                    + DirectoryScanner.ListDirectories(item.FilePath).Count
                     + MediaFormats.GetInstance().GetSupportedFiles(item.FilePath).Length;
             } catch {}
         }

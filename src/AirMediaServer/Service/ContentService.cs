@@ -141,7 +141,7 @@ namespace AirMediaServer.Service
         ThumbnailResult jpegThumbnail = thumbnails.GetThumbnailOrIcon(path, new Size(width, height), ImageFormat.Jpeg, ImageFormat.Png, true);
         data = jpegThumbnail.GetBytes();
         
-        if (jpegThumbnail.GetImageFormat() == OutputFormat.JPEG)
+        if (jpegThumbnail.GetImageFormat() == OutputFormat.Thumbnail)
         {
           WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
         }
@@ -194,7 +194,7 @@ namespace AirMediaServer.Service
         ThumbnailResult jpegThumbnail = thumbnails.GetThumbnailOrIcon(path, new Size(width, height), ImageFormat.Jpeg, ImageFormat.Png, false);
         data = jpegThumbnail.GetBytes();
 
-        if (jpegThumbnail.GetImageFormat() == OutputFormat.JPEG) 
+        if (jpegThumbnail.GetImageFormat() == OutputFormat.Thumbnail) 
         {
           WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
         }
