@@ -81,7 +81,7 @@ internal sealed class HlsStreamer {
 					// not ok - check if global transcode still ongoing
 					if (this.ConverterExists(httpBitrate)) {
 						Converter converter = this.GetConverter(httpBitrate);
-						int diff = index - converter.SegmentIndex();
+						int diff = index - converter.GetWorkerCount();
 						if (diff >= 0 && diff <= 6) {
 							// ok, normal delay in transcoding, allow a grace period here
 							DateTime now = DateTime.Now;
@@ -141,7 +141,7 @@ internal sealed class HlsStreamer {
 			// start a converter, if it isn't already running
 			if (ConverterExists(httpBitrate)) {
 				Converter converter = this.GetConverter(httpBitrate);
-				int diff = index - converter.SegmentIndex();
+				int diff = index - converter.GetWorkerCount();
 				// The running converter is reused only if the request is not behind its start and
 				// at most 6 segments past the last served one; otherwise it restarts at the
 				// requested position.

@@ -12,27 +12,33 @@ public class RegistrySettingsTests
 {
     internal const string SettingsKey = @"Software\AldaTra\AirMediaCenter";
 
+    // Under Mono, closing a key closes every open key of the same path, RegistrySettings' own
+    // among them, so the keys opened here are left open.
+    internal static RegistryKey Open(string path)
+    {
+        return Registry.CurrentUser.OpenSubKey(path, true);
+    }
+
     [Fact]
     public void ValuesReadBackAndBoolsAreStoredAsOneOrZero()
     {
         RegistrySettings settings = RegistrySettings.GetInstance();
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey, true))
-        {
-            settings.SetMaxCore(3);
-            Assert.Equal(3, settings.GetMaxCore());
+        RegistryKey key = Open(SettingsKey);
 
-            settings.SetShortenFileNames(false);
-            Assert.Equal(0, key.GetValue("ShortenFileNames"));
-            Assert.False(settings.GetShortenFileNames());
-            settings.SetShortenFileNames(true);
-            Assert.Equal(1, key.GetValue("ShortenFileNames"));
-            Assert.True(settings.GetShortenFileNames());
+        settings.SetMaxCore(3);
+        Assert.Equal(3, settings.GetMaxCore());
 
-            key.DeleteValue("BitrateOver3G", false);
-            key.DeleteValue("EnablePortForwarding", false);
-            Assert.Equal(320, settings.GetBitrateOver3G());
-            Assert.False(settings.GetEnablePortForwarding());
-        }
+        settings.SetShortenFileNames(false);
+        Assert.Equal(0, key.GetValue("ShortenFileNames"));
+        Assert.False(settings.GetShortenFileNames());
+        settings.SetShortenFileNames(true);
+        Assert.Equal(1, key.GetValue("ShortenFileNames"));
+        Assert.True(settings.GetShortenFileNames());
+
+        key.DeleteValue("BitrateOver3G", false);
+        key.DeleteValue("EnablePortForwarding", false);
+        Assert.Equal(320, settings.GetBitrateOver3G());
+        Assert.False(settings.GetEnablePortForwarding());
     }
 
     [Fact]
@@ -74,18 +80,16 @@ public class RegistrySettingsTests
         string folder = Path.Combine(Path.GetTempPath(), "ams-legacy");
         settings.GetShares().Clear();
         settings.SaveShares();
-        using (RegistryKey shares = Registry.CurrentUser.OpenSubKey(SettingsKey + @"\Shares", true))
-        {
-            shares.SetValue(guid, folder);
+        RegistryKey shares = Open(SettingsKey + @"\Shares");
+        shares.SetValue(guid, folder);
 
-            var loaded = settings.LoadShares();
+        var loaded = settings.LoadShares();
 
-            var only = Assert.Single(loaded);
-            Assert.Equal(guid, only.GUID);
-            Assert.Equal(folder, only.FolderPath);
-            Assert.Equal("ams-legacy", only.Name);
-            Assert.Empty(shares.GetValueNames());
-        }
+        var only = Assert.Single(loaded);
+        Assert.Equal(guid, only.GUID);
+        Assert.Equal(folder, only.FolderPath);
+        Assert.Equal("ams-legacy", only.Name);
+        Assert.Empty(shares.GetValueNames());
         settings.GetShares().Clear();
         settings.SaveShares();
     }

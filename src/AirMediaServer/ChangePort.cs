@@ -878,9 +878,11 @@ namespace AirMediaServer
             return;
             case 8:
             this.doItForMeLink = ((AirMediaServer.CommandLink)(target));
+            this.doItForMeLink.Click += new System.Windows.RoutedEventHandler(this.FirewallCheckDoItForMe_Click);
             return;
             case 9:
             this.manualFirewallLink = ((AirMediaServer.CommandLink)(target));
+            this.manualFirewallLink.Click += new System.Windows.RoutedEventHandler(this.FirewallCheckManual_Click);
             return;
             case 10:
             this.thirdPartyLink = ((AirMediaServer.CommandLink)(target));

@@ -1,0 +1,48 @@
+using System;
+using Microsoft.Win32;
+using Xunit;
+
+namespace AirMediaServer.Tests
+{
+    /// <summary>
+    /// Under Mono on Linux the drive root is "/": Path.GetFileName gives nothing for it, and its
+    /// DriveInfo reports "/" both as the drive and as the volume label, so it is named "/ (/)".
+    /// </summary>
+    public class BrowseServiceTests
+    {
+        private const string SharesKey = @"Software\AldaTra\AirMediaCenter\Shares";
+
+        /// <summary>
+        /// Mono keeps one entry for all handles to a registry key: closing one (also from its
+        /// finalizer) closes RegistrySettings' own, so this handle stays open for the whole run.
+        /// </summary>
+        private static RegistryKey shares;
+
+        [Fact]
+        public void ShareOnDriveRootIsNamedAfterTheDrive()
+        {
+            MediaEntry share = new MediaEntry();
+            share.FolderPath = "/";
+            Assert.Equal("/ (/)", share.Name);
+        }
+
+        [Fact]
+        public void MigratedLegacyRootShareGetsTheDriveName()
+        {
+            RegistrySettings settings = RegistrySettings.GetInstance();
+            string guid = Guid.NewGuid().ToString();
+            shares = Registry.CurrentUser.CreateSubKey(SharesKey);
+            shares.SetValue(guid, "/");
+            try
+            {
+                settings.MigrateLegacyShares();
+                Assert.Equal("/ (/)", shares.OpenSubKey(guid).GetValue("name"));
+            }
+            finally
+            {
+                shares.DeleteSubKeyTree(guid, false);
+                shares.DeleteValue(guid, false);
+            }
+        }
+    }
+}
