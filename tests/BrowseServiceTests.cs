@@ -10,14 +10,6 @@ namespace AirMediaServer.Tests
     /// </summary>
     public class BrowseServiceTests
     {
-        private const string SharesKey = @"Software\AldaTra\AirMediaCenter\Shares";
-
-        /// <summary>
-        /// Mono keeps one entry for all handles to a registry key: closing one (also from its
-        /// finalizer) closes RegistrySettings' own, so this handle stays open for the whole run.
-        /// </summary>
-        private static RegistryKey shares;
-
         [Fact]
         public void ShareOnDriveRootIsNamedAfterTheDrive()
         {
@@ -31,7 +23,7 @@ namespace AirMediaServer.Tests
         {
             RegistrySettings settings = RegistrySettings.GetInstance();
             string guid = Guid.NewGuid().ToString();
-            shares = Registry.CurrentUser.CreateSubKey(SharesKey);
+            RegistryKey shares = RegistrySettingsTests.Open(RegistrySettingsTests.SettingsKey + @"\Shares");
             shares.SetValue(guid, "/");
             try
             {
