@@ -10,8 +10,9 @@ using AirMediaServer;
 
 /// <summary>
 /// Runs ffmpeg with its MPEG-TS output on stdout and a segmenter that reads its stdin, and a worker
-/// thread copies one into the other. If either process exits, the whole converter is disposed, and
-/// the handlers added with AddDisposeHandler are notified.
+/// thread copies one into the other. When ffmpeg's output ends, the worker closes the segmenter's
+/// input; when the segmenter exits, or either process failed to start, the whole converter is
+/// disposed, and the handlers added with AddDisposeHandler are notified.
 /// </summary>
 public sealed class Converter : IDisposable
 {
@@ -39,6 +40,7 @@ public sealed class Converter : IDisposable
     private string clientTag;
     private string inputPath;
     private int encodingQuality;
+    private int disposed;
 
     public Converter(string inMediaPath, string inAdapterName, string inAdapterHorizontalResolutions, int inAudioFormat, string inSegmentsGuid, string inOutputDirectory, int inSegmentsStartIndex, int inPriority, int inSegmentsEndIndex, int inTotalBitrate, string inRequestTag, string inClientTag)
     {
@@ -66,7 +68,7 @@ public sealed class Converter : IDisposable
         SetOutputDirectory(inOutputDirectory);
         // A failure to create the directory is swallowed. Both launches still use it as the
         // working directory, and Process.Start throws when that directory is missing, which leaves
-        // the process field null.
+        // the process field null; the worker thread then disposes the converter.
         if (!Directory.Exists(GetOutputDirectory()))
         {
             try
@@ -250,8 +252,8 @@ public sealed class Converter : IDisposable
                 }
             }
 
-            // If Start throws, the field keeps its null value and the worker loop ends on its
-            // first check.
+            // If Start throws, the field keeps its null value, and the worker loop ends on its
+            // first check and disposes the converter.
             segmenterProcess = Process.Start(info);
             segmenterProcess.Exited += new EventHandler(SegmenterExited);
             // Lines from both stdout and stderr refresh the last activity time, and progress lines
@@ -262,8 +264,9 @@ public sealed class Converter : IDisposable
             segmenterProcess.BeginOutputReadLine();
             segmenterProcess.EnableRaisingEvents = true;
         }
-        catch
+        catch (Exception ex)
         {
+            App.GetAppTracer().TraceEvent(TraceEventType.Error, 0, "Segmenter failed to start: {0}", ex.Message);
         }
     }
 
@@ -423,14 +426,17 @@ public sealed class Converter : IDisposable
             ffMpegProcess.BeginErrorReadLine();
             ffMpegProcess.EnableRaisingEvents = true;
         }
-        catch
+        catch (Exception ex)
         {
+            App.GetAppTracer().TraceEvent(TraceEventType.Error, 0, "ffMPEG failed to start: {0}", ex.Message);
         }
     }
 
     /// <summary>
     /// CopyTo returns only when ffmpeg's stdout ends or a read or write fails. Exceptions are
     /// swallowed, and the loop retries every 250 ms until either process is missing or has exited.
+    /// Then the segmenter's input is closed, so it writes its last segments and exits; if a process
+    /// never started, the converter is disposed here.
     /// </summary>
     void _ThreadProc(object cs)
     {
@@ -467,6 +473,20 @@ public sealed class Converter : IDisposable
             }
             Thread.Sleep(250);
         }
+        try
+        {
+            if (cc.segmenterProcess == null || cc.ffMpegProcess == null)
+            {
+                cc.Dispose();
+            }
+            else
+            {
+                cc.segmenterProcess.StandardInput.Close();
+            }
+        }
+        catch
+        {
+        }
     }
 
     private void converterProcess_DataReceived(object sender, DataReceivedEventArgs e)
@@ -484,18 +504,22 @@ public sealed class Converter : IDisposable
 
     void ffMpegProcess_Exited(object sender, EventArgs e)
     {
-        // quit if ffmpeg quit.
-        Dispose();
+        // ffmpeg quit: what is left in its output pipe is still copied by the worker thread, which
+        // then closes the segmenter's input; the segmenter's exit disposes the converter.
     }
 
     /// <summary>
     /// Handlers run first, while the process fields are still set. Each Exited handler is detached
     /// before Kill, so killing that process here does not re-enter Dispose through its own event.
     /// Every step has its own try so that one failure does not skip the rest, and WaitForExit is
-    /// capped at 5 seconds.
+    /// capped at 5 seconds. Only the first call does this; later or concurrent calls return.
     /// </summary>
     public void Dispose()
     {
+        if (Interlocked.Exchange(ref disposed, 1) != 0)
+        {
+            return;
+        }
         if (conversionEnded != null)
         {
             conversionEnded(this);

@@ -68,7 +68,8 @@ internal sealed class HlsStreamer {
 
 	/// <summary>
 	/// Blocks the request until the segment file appears, polling every 300 ms and giving up after
-	/// about 200 polls (roughly 60 seconds), then answers 404 if the file is still missing.
+	/// about 200 polls (roughly 60 seconds), unless the converter is at most 6 segments behind and
+	/// was active in the last 30 seconds, then answers 404 if the file is still missing.
 	/// </summary>
 	internal Stream OpenSegment(string path, string fileKey, int index, int httpBitrate) {
 		string targetFilePath = OnNewSegmentEndRequested(path, fileKey, index, true, httpBitrate);
@@ -89,6 +90,7 @@ internal sealed class HlsStreamer {
 							if (timeDiff.TotalSeconds > 30) {
 								break;
 							}
+							continue;
 						}
 					}
 					break;
@@ -118,9 +120,9 @@ internal sealed class HlsStreamer {
 
 		// is there a segment after this one?
 		ImageDimensions byteRange = ImageDimensions.ParseByteRanges(fileKey);
-		// Segments are 5 seconds long. Example: a 23 s source has next segments up to index 4,
-		// since 4 < 23/5 = 4.6 but 5 is not.
-		bool hasNextSegment = (index + 1 < byteRange.TotalDuration().TotalSeconds / 5);
+		// Segments are 5 seconds long and numbered from 1. Example: a 23 s source has segments 1 to
+		// 5, so indexes up to 4 have a next one, since 4 < 23/5 = 4.6 but 5 is not.
+		bool hasNextSegment = (index < byteRange.TotalDuration().TotalSeconds / 5);
 
 		if (File.Exists(targetFileSegment)) {
 			if (ConverterExists(httpBitrate)) {
@@ -164,20 +166,21 @@ internal sealed class HlsStreamer {
 			else {
 				restartTranscode = true;
 			}
-		}
 
-		if (restartTranscode) {
-			if (ConverterExists(httpBitrate)) {
-				App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Restarting transcoding for {0}, index: {1}@{2}, wait: {3}", path, index, httpBitrate, trackRequested);
-				DeleteConverter(uniqueId + "-" + httpBitrate, false);
+			// Still under the lock, so two requests that both decide to restart start one converter.
+			if (restartTranscode) {
+				if (ConverterExists(httpBitrate)) {
+					App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Restarting transcoding for {0}, index: {1}@{2}, wait: {3}", path, index, httpBitrate, trackRequested);
+					DeleteConverter(uniqueId + "-" + httpBitrate, false);
+				}
+				// this is intended only to reset the GCed temp dir.
+				GC.Collect();
+				// Starts encoding at (index - 1) * 5 seconds, so index 1 begins at 0 s, and produces
+				// segments numbered from index onward.
+				Converter converter = new Converter(fileKey, clientUserAgent, deviceUserAgent, hlsVersion, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
+				converter.AddDisposeHandler(new ConverterCallback(this.ConversionEndedHandler));
+				this.AddConverter(converter);
 			}
-			// this is intended only to reset the GCed temp dir.
-			GC.Collect();
-			// Starts encoding at (index - 1) * 5 seconds, so index 1 begins at 0 s, and produces
-			// segments numbered from index onward.
-			Converter converter = new Converter(fileKey, clientUserAgent, deviceUserAgent, hlsVersion, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
-			converter.AddDisposeHandler(new ConverterCallback(this.ConversionEndedHandler));
-			this.AddConverter(converter);
 		}
 		if (trackRequested) {
 			WaitForFileToBeReady(targetFileSegment, httpBitrate);
@@ -191,7 +194,11 @@ internal sealed class HlsStreamer {
 		ConverterKey info = new ConverterKey();
 		info.SetUniqueID(converter.GetRequestTag());
 		info.SetBitRate(converter.GetTotalBitrate());
-		RemoveConverters(info, null, false);
+		lock (userConverters) {
+			// A restart may already have put a new converter under the same key; that one stays.
+			if (GetConverter(converter.GetTotalBitrate()) == converter)
+				RemoveConverters(info, null, false);
+		}
 	}
 
 	internal Stream OpenPlaylist(string path, string fileKey) {
@@ -427,13 +434,15 @@ internal sealed class HlsStreamer {
 	/// </summary>
 	internal static void RestartByPrefix(int port, string bitrateAndUID) {
 		ConverterKey info = null;
-		foreach (string key in userConverters.Keys) {
-			if (key.StartsWith(bitrateAndUID)) {
-				Converter converter = userConverters[key];
-				info = new ConverterKey();
-				info.SetBitRate(converter.GetTotalBitrate());
-				info.SetUniqueID(converter.GetRequestTag());
-				break;
+		lock (userConverters) {
+			foreach (string key in userConverters.Keys) {
+				if (key.StartsWith(bitrateAndUID)) {
+					Converter converter = userConverters[key];
+					info = new ConverterKey();
+					info.SetBitRate(converter.GetTotalBitrate());
+					info.SetUniqueID(converter.GetRequestTag());
+					break;
+				}
 			}
 		}
 		Thread t = new Thread(new ParameterizedThreadStart(CleanUp));
@@ -466,8 +475,9 @@ internal sealed class HlsStreamer {
 	}
 
 	/// <summary>
-	/// With async false, a client key is needed, and all of that client's converters are deleted by
-	/// unique-ID prefix; with async true, only the single converter for info is deleted.
+	/// With async false and a client key, all of that client's converters are deleted by unique-ID
+	/// prefix, and without one only the converter for info leaves the map, its files kept; with
+	/// async true, only the single converter for info is deleted.
 	/// </summary>
 	internal static void RemoveConverters(ConverterKey info, string clientKey, bool async) {
 		string arbKey = info.GetKey();
@@ -494,6 +504,9 @@ internal sealed class HlsStreamer {
 					}
 				}
 			}
+			else {
+				DeleteConverter(arbKey, false);
+			}
 		}
 		else {
 			DeleteConverter(arbKey, true);
@@ -501,7 +514,11 @@ internal sealed class HlsStreamer {
 	}
 
 	internal static void DisposeAll() {
-		foreach (Converter converter in userConverters.Values) {
+		List<Converter> converters;
+		lock (userConverters) {
+			converters = new List<Converter>(userConverters.Values);
+		}
+		foreach (Converter converter in converters) {
 			try {
 				converter.Dispose();
 			}

@@ -446,7 +446,7 @@ public sealed class MediaFormats
 
     public bool IsSupportedExtension(string fileName)
     {
-        return this.m_supportedExtensions.Contains(fileName.ToLowerInvariant());
+        return this.m_supportedExtensions.Contains(Path.GetExtension(fileName).ToLowerInvariant());
     }
 
     public MediaType GetMediaTypeForClient(string fileName, string userAgent)
@@ -568,7 +568,7 @@ public sealed class MediaFormats
             {
                 var deviceSeriesString = m.Groups[1].Value;
                 double deviceSeries = 0;
-                double.TryParse(m.Groups[2].Value.Replace(",", "."), out deviceSeries);
+                double.TryParse(m.Groups[2].Value.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out deviceSeries);
                 switch (deviceSeriesString)
                 {
                     case "iPod":
@@ -696,7 +696,7 @@ public sealed class MediaFormats
             {
                 var deviceSeriesString = m.Groups[1].Value;
                 double deviceSeries = 0;
-                double.TryParse(m.Groups[2].Value.Replace(",", "."), out deviceSeries);
+                double.TryParse(m.Groups[2].Value.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out deviceSeries);
                 switch (deviceSeriesString)
                 {
                     case "iPod":
@@ -1162,7 +1162,7 @@ public sealed class MediaFormats
                 sb.Append("<li>");
             }
 
-            sb.Append(o.ToString());
+            sb.Append(WebUtility.HtmlEncode(o.ToString()));
 
             if (lable)
             {
@@ -1188,7 +1188,7 @@ public sealed class MediaFormats
 
                 if ((pv is string) || (pv is int) || (pv is long) || (pv is double))
                 {
-                    sb.Append(pv);
+                    sb.Append(WebUtility.HtmlEncode(pv.ToString()));
                 }
                 else if (pv != null)
                 {
@@ -1201,7 +1201,7 @@ public sealed class MediaFormats
                             var e = pv as IEnumerable;
                             if (e == null)
                             {
-                                sb.Append(pv.ToString());
+                                sb.Append(WebUtility.HtmlEncode(pv.ToString()));
                             }
                             else 
                             {
@@ -1216,7 +1216,7 @@ public sealed class MediaFormats
                             sb.Append("<ul>");
                             foreach (string colval in col.AllKeys)
                             {
-                                sb.AppendFormat("<li>{0} = ", colval);
+                                sb.AppendFormat("<li>{0} = ", WebUtility.HtmlEncode(colval));
                                 AppendObjectDetails(col[colval], sb, false);
                                 sb.Append("</li>");
                             }

@@ -10,10 +10,11 @@ sealed class RangeStream:Stream {
 
 	/// <summary>
 	/// end is inclusive. Example: start 0 and end 99 give a length of 100 bytes; the base stream is
-	/// positioned at start here.
+	/// positioned at start here, and Position counts from it.
 	/// </summary>
 	public RangeStream(Stream stream, long start, long end) {
 		stream.Seek(start, SeekOrigin.Begin);
+		SetRangeStart(start);
 		long size = end - start + 1; // it is 0 indexed, but it is a size
 		SetRangeLength(size);
 		SetBytesRemaining(size);
@@ -91,10 +92,11 @@ sealed class RangeStream:Stream {
 
 	public override long Position {
 		get {
-			return GetBaseStream().Position;
+			return GetBaseStream().Position - GetRangeStart();
 		}
 		set {
-			GetBaseStream().Position = value;
+			GetBaseStream().Position = GetRangeStart() + value;
+			SetBytesRemaining(Math.Max(0, GetRangeLength() - value));
 		}
 	}
 
@@ -111,7 +113,8 @@ sealed class RangeStream:Stream {
 	}
 
 	public override long Seek(long offset, SeekOrigin origin) {
-		throw new NotSupportedException();
+		Position = (origin == SeekOrigin.Begin ? 0 : origin == SeekOrigin.Current ? Position : Length) + offset;
+		return Position;
 	}
 
 	public override void SetLength(long value) {

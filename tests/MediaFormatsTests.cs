@@ -80,12 +80,23 @@ public class MediaFormatsTests
         Assert.Equal(MediaType.LiveVideo, formats.GetMediaTypeForClient("a.mkv", "iPhone"));
         Assert.Equal(MediaType.Video, formats.GetMediaTypeForClient("a.mkv", "Bada WVGA"));
         Assert.Equal(MediaType.LiveVideo, formats.GetMediaTypeForClient("a.mkv", "Bada HVGA"));
+        Assert.True(formats.IsSupportedExtension("Holiday.MP4"));
+        Assert.False(formats.IsSupportedExtension("notes.txt"));
 
         Assert.Equal("application/x-mpegURL", MediaFormats.GetMimeType("video.m3u8"));
         Assert.Equal("video/MP2T", MediaFormats.GetMimeType("video-1-2.ts"));
         Assert.Equal("image/jpeg", MediaFormats.GetMimeType("a.png"));
         Assert.Equal("audio/mpeg", MediaFormats.GetMimeType("a.wav"));
         Assert.Equal("video/MP4V-ES", MediaFormats.GetMimeType("a.mkv"));
+    }
+
+    [Fact]
+    public void RequestDumpEncodesItsValuesAsHtml()
+    {
+        var sb = new System.Text.StringBuilder();
+        MediaFormats.AppendObject(new { From = "Ann <ann@example.com>" }, sb);
+
+        Assert.Equal("<ul><li><b>From:</b> Ann &lt;ann@example.com&gt;</li></ul>", sb.ToString());
     }
 
     [Fact]

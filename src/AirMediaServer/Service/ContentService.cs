@@ -212,7 +212,6 @@ namespace AirMediaServer.Service
         MemoryCache.Default.Set(key, data, policy);
 
         // Write thumbnail data.
-        WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
         return ResizeAndRateLimitContentStreamObsolete(new MemoryStream(data));
       }
       else
@@ -268,9 +267,11 @@ namespace AirMediaServer.Service
         WebOperationContext.Current.OutgoingResponse.Headers["Content-Disposition"] = 
           String.Format(CultureInfo.InvariantCulture, "inline; filename={0};", Path.GetFileName(path));
 
-        RegistryKey key = Registry.ClassesRoot.OpenSubKey(Path.GetExtension(path).ToLowerInvariant());
-        String mimeType = key.GetValue("Content Type").ToString();
-        WebOperationContext.Current.OutgoingResponse.ContentType = mimeType;
+        using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(Path.GetExtension(path).ToLowerInvariant()))
+        {
+          String mimeType = key.GetValue("Content Type").ToString();
+          WebOperationContext.Current.OutgoingResponse.ContentType = mimeType;
+        }
       }
       catch
       {
@@ -329,7 +330,7 @@ namespace AirMediaServer.Service
 
       WebOperationContext.Current.OutgoingResponse.Headers["Accept-Ranges"] = "bytes";
       WebOperationContext.Current.OutgoingResponse.Headers["Connection"] = "close";
-      if (to == stream.Length - from)
+      if (to == stream.Length)
       {
         stream.Seek(from, SeekOrigin.Begin);
         return stream;
@@ -485,10 +486,10 @@ namespace AirMediaServer.Service
 
         CacheItemPolicy policy = new CacheItemPolicy();
         policy.ChangeMonitors.Add(new HostFileChangeMonitor(new List<String>() { path }));
-        MemoryCache.Default.Set(key, fullStream.GetBuffer(), policy);
+        MemoryCache.Default.Set(key, fullStream.ToArray(), policy);
 
         fullStream.Position = 0;
-        WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
+        WebOperationContext.Current.OutgoingResponse.ContentType = ".png".Equals(Path.GetExtension(path).ToLowerInvariant()) ? "image/png" : "image/jpeg";
         return ResizeAndRateLimitContentStreamObsolete(fullStream);
       }
       else if (image.Width > width || image.Height > height) // native: When the image needs to be cropped...
@@ -546,11 +547,11 @@ namespace AirMediaServer.Service
 
           CacheItemPolicy policy = new CacheItemPolicy();
           policy.ChangeMonitors.Add(new HostFileChangeMonitor(new List<String>() { path }));
-          MemoryCache.Default.Set(key, thumbnailStream.GetBuffer(), policy);
+          MemoryCache.Default.Set(key, thumbnailStream.ToArray(), policy);
 
           // Write thumbnail data.
           thumbnailStream.Position = 0;
-          WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
+          WebOperationContext.Current.OutgoingResponse.ContentType = ".png".Equals(Path.GetExtension(path).ToLowerInvariant()) ? "image/png" : "image/jpeg";
           return ResizeAndRateLimitContentStreamObsolete(thumbnailStream);
         }
       }
@@ -594,11 +595,11 @@ namespace AirMediaServer.Service
 
           CacheItemPolicy policy = new CacheItemPolicy();
           policy.ChangeMonitors.Add(new HostFileChangeMonitor(new List<String>() { path }));
-          MemoryCache.Default.Set(key, thumbnailStream.GetBuffer(), policy);
+          MemoryCache.Default.Set(key, thumbnailStream.ToArray(), policy);
 
           // Write thumbnail data.
           thumbnailStream.Position = 0;
-          WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
+          WebOperationContext.Current.OutgoingResponse.ContentType = ".png".Equals(Path.GetExtension(path).ToLowerInvariant()) ? "image/png" : "image/jpeg";
           return ResizeAndRateLimitContentStreamObsolete(thumbnailStream);
         }
       }
