@@ -127,12 +127,9 @@ public sealed class MediaEntry
                     string pathRoot = Path.GetPathRoot(fileInfo.FullName);
                     DriveInfo driveInfo = new DriveInfo(pathRoot);
                     SetDriveType(driveInfo.DriveType);
-                    // Only fixed and RAM drives clear the removable flag. If the drive lookup
-                    // throws, the drive type and flag keep their previous values.
-                    if (GetDriveType() == DriveType.Fixed || GetDriveType() == DriveType.Ram)
-                    {
-                        SetRemovableMedia(false);
-                    }
+                    // Only fixed and RAM drives clear the removable flag; any other drive sets it.
+                    // If the drive lookup throws, the drive type and flag keep their previous values.
+                    SetRemovableMedia(GetDriveType() != DriveType.Fixed && GetDriveType() != DriveType.Ram);
                 }
                 catch
                 {

@@ -163,11 +163,13 @@ internal sealed class FirewallRule
         startInfo.UseShellExecute = false;
         startInfo.CreateNoWindow = true;
 
-        Process process = new Process();
-        process.StartInfo = startInfo;
-        process.Start();
-        // Reading standard output to the end waits for netsh to finish and keeps a full pipe from
-        // blocking it.
-        process.StandardOutput.ReadToEnd();
+        using (Process process = new Process())
+        {
+            process.StartInfo = startInfo;
+            process.Start();
+            // Reading standard output to the end waits for netsh to finish and keeps a full pipe
+            // from blocking it.
+            process.StandardOutput.ReadToEnd();
+        }
     }
 }

@@ -41,6 +41,10 @@ internal sealed class GdiNative
     [DllImport("Gdi32.dll", EntryPoint = "CreateDIBSection")]
     public static extern IntPtr CreateDIBSection(IntPtr hdc, ref BITMAPINFO bitmapInfo, uint usage, out IntPtr bits, IntPtr section, uint offset);
 
+    /// <summary>
+    /// bits points at a caller's buffer that holds the requested scan lines, or is zero to fill in
+    /// bitmapInfo only.
+    /// </summary>
     [DllImport("Gdi32.dll", EntryPoint = "GetDIBits")]
-    public static extern int GetDIBits(IntPtr hdc, IntPtr hBitmap, uint start, uint lines, out IntPtr bits, ref BITMAPINFO bitmapInfo, uint usage);
+    public static extern int GetDIBits(IntPtr hdc, IntPtr hBitmap, uint start, uint lines, IntPtr bits, ref BITMAPINFO bitmapInfo, uint usage);
 }

@@ -79,6 +79,8 @@ internal sealed class RegistrySettings {
 		InitializeValueMap();
 		string regpath = String.Format(@"{0}\Software\AldaTra\AirMediaCenter",sid);
 		string sharepath = String.Format(@"{0}\Software\AldaTra\AirMediaCenter\Shares",sid);
+		reg.Close();
+		regshare.Close();
 		reg = Registry.Users.CreateSubKey(regpath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 		regshare = Registry.Users.CreateSubKey(sharepath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 	}
@@ -124,10 +126,11 @@ internal sealed class RegistrySettings {
 
 		foreach (MediaEntry share in shares) {
 			if (share.FolderPath != null) {
-				RegistryKey rkey = regshare.CreateSubKey(share.GUID);
-				rkey.SetValue("path", share.FolderPath, RegistryValueKind.String);
-				rkey.SetValue("shareType", (int)share.ShareType, RegistryValueKind.DWord);
-				rkey.SetValue("name", share.Name, RegistryValueKind.String);
+				using (RegistryKey rkey = regshare.CreateSubKey(share.GUID)) {
+					rkey.SetValue("path", share.FolderPath, RegistryValueKind.String);
+					rkey.SetValue("shareType", (int)share.ShareType, RegistryValueKind.DWord);
+					rkey.SetValue("name", share.Name, RegistryValueKind.String);
+				}
 			}
 		}
 	}
@@ -144,13 +147,14 @@ internal sealed class RegistrySettings {
 				string folderpath = (string)regshare.GetValue(valueName);
 				string GUID = valueName;
 				ShareType shareType = ShareType.Folder;
-				RegistryKey rkey = regshare.CreateSubKey(GUID);
-				rkey.SetValue("path", folderpath, RegistryValueKind.String);
-				rkey.SetValue("shareType", (int)shareType, RegistryValueKind.DWord);
-				string name = Path.GetFileName(folderpath);
-				if (string.IsNullOrWhiteSpace(name))
-					name = BrowseService.ComputeDisplayName(folderpath); // fix for roots not having any name
-				rkey.SetValue("name", name, RegistryValueKind.String);
+				using (RegistryKey rkey = regshare.CreateSubKey(GUID)) {
+					rkey.SetValue("path", folderpath, RegistryValueKind.String);
+					rkey.SetValue("shareType", (int)shareType, RegistryValueKind.DWord);
+					string name = Path.GetFileName(folderpath);
+					if (string.IsNullOrWhiteSpace(name))
+						name = BrowseService.ComputeDisplayName(folderpath); // fix for roots not having any name
+					rkey.SetValue("name", name, RegistryValueKind.String);
+				}
 				// The old value is deleted only after the new subkey is fully written; any failure
 				// leaves it in place and it is retried on the next migration.
 				regshare.DeleteValue(valueName);
@@ -168,15 +172,16 @@ internal sealed class RegistrySettings {
 		shares.RemoveRange(0, shares.Count);
 		string[] valueNames = regshare.GetSubKeyNames();
 		foreach (string valueName in valueNames) {
-			RegistryKey key = regshare.OpenSubKey(valueName);
-			MediaEntry share = new MediaEntry();
-			share.SetGuid(valueName);
-			share.FolderPath = (string) key.GetValue("path");
-			// Assumes shareType was stored as a DWORD; a missing or differently typed value throws
-			// here.
-			share.ShareType = (ShareType) key.GetValue("shareType");
-			share.Name = (string) key.GetValue("name");
-			shares.Add(share);
+			using (RegistryKey key = regshare.OpenSubKey(valueName)) {
+				MediaEntry share = new MediaEntry();
+				share.SetGuid(valueName);
+				share.FolderPath = (string) key.GetValue("path");
+				// Assumes shareType was stored as a DWORD; a missing or differently typed value
+				// throws here.
+				share.ShareType = (ShareType) key.GetValue("shareType");
+				share.Name = (string) key.GetValue("name");
+				shares.Add(share);
+			}
 		}
 		return shares;
 	}

@@ -49,7 +49,7 @@ sealed class DirectoryScanner
         }
 
         // Wildcard to enumerate contents of current directory
-        string wildCard = directory;
+        string wildCard = path + "*";
         // Paths with a drive letter use the \\?\ extended-length form, which lifts the MAX_PATH
         // limit.
         if (!string.IsNullOrEmpty(directory) && directory.Length > 1 && directory[1] == ':')
@@ -134,7 +134,7 @@ sealed class DirectoryScanner
         }
 
         // Wildcard to enumerate contents of current directory
-        string wildCard = directory;
+        string wildCard = path + "*";
         if (!string.IsNullOrEmpty(directory) && directory.Length > 1 && directory[1] == ':')
         {
             wildCard = @"\\?\" + path + "*";

@@ -199,9 +199,9 @@ internal sealed class ThumbnailProvider
                 thumbnailSize.cx = size.Width;
                 thumbnailSize.cy = size.Height;
                 ExtractImageFlags flags = ExtractImageFlags.Aspect | ExtractImageFlags.OriginalSize | ExtractImageFlags.Quality;
-                // 260 characters, the classic MAX_PATH length, for the location string that
-                // GetLocation writes.
-                locationBuffer = Marshal.AllocHGlobal(260);
+                // 260 wide characters (520 bytes), the classic MAX_PATH length, for the location
+                // string that GetLocation writes.
+                locationBuffer = Marshal.AllocHGlobal(260 * sizeof(char));
                 int priority = 0;
 
                 try
@@ -298,6 +298,7 @@ internal sealed class ThumbnailProvider
         IShellItemImageFactory imageFactory = null;
         Bitmap bitmap = null;
         IntPtr hBitmap = IntPtr.Zero;
+        IntPtr shellItemPtr = IntPtr.Zero;
 
         try
         {
@@ -307,7 +308,8 @@ internal sealed class ThumbnailProvider
 
                 try
                 {
-                    imageFactory = (IShellItemImageFactory)Marshal.GetTypedObjectForIUnknown(Marshal.GetIUnknownForObject(shellItem), typeof(IShellItemImageFactory));
+                    shellItemPtr = Marshal.GetIUnknownForObject(shellItem);
+                    imageFactory = (IShellItemImageFactory)Marshal.GetTypedObjectForIUnknown(shellItemPtr, typeof(IShellItemImageFactory));
                 }
                 catch (COMException)
                 {
@@ -341,6 +343,11 @@ internal sealed class ThumbnailProvider
             {
                 Marshal.FinalReleaseComObject(imageFactory);
                 imageFactory = null;
+            }
+            if (shellItemPtr != IntPtr.Zero)
+            {
+                Marshal.Release(shellItemPtr);
+                shellItemPtr = IntPtr.Zero;
             }
         }
         return bitmap;
@@ -592,7 +599,8 @@ internal sealed class ThumbnailProvider
                     if (bitmapHeader.bmBitsPixel != 32)
                     {
                         // Icons that are not 32-bit carry no alpha, so FromHicon's own conversion
-                        // is used; this replaces the bitmap created just above.
+                        // is used; this replaces the bitmap created just above, which is disposed.
+                        bitmap.Dispose();
                         bitmap = Bitmap.FromHicon(hIcon);
                     }
                     else
@@ -602,6 +610,7 @@ internal sealed class ThumbnailProvider
                             BitmapData data = colorBitmap.LockBits(new Rectangle(0, 0, colorBitmap.Width, colorBitmap.Height), ImageLockMode.ReadOnly, colorBitmap.PixelFormat);
                             using (Bitmap argbView = new Bitmap(data.Width, data.Height, data.Stride, PixelFormat.Format32bppArgb, data.Scan0))
                             {
+                                bitmap.Dispose();
                                 bitmap = new Bitmap(argbView.Width, argbView.Height, PixelFormat.Format32bppArgb);
                                 using (Graphics graphics = Graphics.FromImage(bitmap))
                                 {

@@ -471,6 +471,7 @@ namespace AirMediaServer
             {
                 // Look for the default iTunes library
                 var iTunesPath = String.Format("{0}\\iTunes\\iTunes Library.xml", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic, Environment.SpecialFolderOption.DoNotVerify));
+                var watchedPaths = new List<string>();
 
                 if (File.Exists(iTunesPath))
                 {
@@ -478,6 +479,8 @@ namespace AirMediaServer
                 }
                 else
                 {
+                    // The missing first path is watched too, so a library created there later is read.
+                    watchedPaths.Add(iTunesPath);
                     iTunesPath = String.Format("{0}\\iTunes\\iTunes Music Library.xml", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic, Environment.SpecialFolderOption.DoNotVerify));
                     if (File.Exists(iTunesPath))
                     {
@@ -486,9 +489,8 @@ namespace AirMediaServer
                     // Still not found
                     else
                     {
-                        // With no library file, an empty dictionary is returned and cached. The
-                        // monitor then watches the second, missing path, so a file created later
-                        // at the first path is not noticed.
+                        // With no library file, an empty dictionary is returned and cached until
+                        // a file appears at either path.
                         lib = new Dictionary<string, object>();	
                     }
                 }
@@ -499,7 +501,8 @@ namespace AirMediaServer
                     // HostFileChangeMonitor drops the cache entry when the file changes; if the
                     // monitor cannot be created, the library is still returned but is not cached,
                     // and is read again on the next call.
-                    cachePolicy.ChangeMonitors.Add(new HostFileChangeMonitor(new List<string> { iTunesPath }));
+                    watchedPaths.Add(iTunesPath);
+                    cachePolicy.ChangeMonitors.Add(new HostFileChangeMonitor(watchedPaths));
                     MemoryCache.Default.Set(cacheId, lib, cachePolicy);
                 }
                 catch (ArgumentException)

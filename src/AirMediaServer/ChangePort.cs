@@ -447,8 +447,8 @@ namespace AirMediaServer
         /// <summary>
         /// Port and OldPort both start from the stored port. Only Port follows edits.
         /// </summary>
-        private short _port = (short)RegistrySettings.GetInstance().Port;
-        public short Port
+        private ushort _port = (ushort)RegistrySettings.GetInstance().Port;
+        public ushort Port
         {
             get
             {
@@ -468,8 +468,8 @@ namespace AirMediaServer
         /// Fixed at construction. Finish uses it to delete the reservation for the port in use
         /// before the wizard opened.
         /// </summary>
-        private readonly short _oldPort = (short)RegistrySettings.GetInstance().Port;
-        public short OldPort
+        private readonly ushort _oldPort = (ushort)RegistrySettings.GetInstance().Port;
+        public ushort OldPort
         {
             get
             {
@@ -595,13 +595,17 @@ namespace AirMediaServer
         }
 
         /// <summary>
-        /// Raised when the port box gets a validation error, such as text that is not a number.
-        /// Both steps are reset so Next stays disabled until a valid port is entered.
+        /// Raised when the port box gets a validation error, such as text that is not a number, and
+        /// again when it is removed. An added error resets both steps so Next stays disabled until
+        /// a valid port is entered.
         /// </summary>
         private void portTextBox_Error(object sender, ValidationErrorEventArgs e)
         {
-            SelectPortCompleted = CompletionStatus.NotStarted;
-            FirewallCheckCompleted = CompletionStatus.NotStarted;
+            if (e.Action == ValidationErrorEventAction.Added)
+            {
+                SelectPortCompleted = CompletionStatus.NotStarted;
+                FirewallCheckCompleted = CompletionStatus.NotStarted;
+            }
             UpdateNavigationState();
         }
 
@@ -628,11 +632,13 @@ namespace AirMediaServer
         }
 
         /// <summary>
-        /// The user handles the firewall, so no rule is created here.
+        /// The user handles the firewall, so no rule is created here, and one built earlier by "do
+        /// it for me" is dropped.
         /// </summary>
         private void FirewallCheckManual_Click(object sender, RoutedEventArgs e)
         {
             FirewallCheckCompleted = CompletionStatus.Started;
+            firewallRule = null;
 
             FirewallCheckCompleted = CompletionStatus.Succeeded;
             Next_Click(sender, e);
@@ -664,7 +670,7 @@ namespace AirMediaServer
         /// <summary>
         /// Runs on a worker thread in a fixed order: firewall rule, delete old reservation, add new
         /// reservation, save port. UI changes go through Dispatcher.Invoke. If any step throws, the
-        /// later steps are skipped and exitCode stays 1.
+        /// later steps are skipped, exitCode stays 1, the error is shown and Close is offered.
         /// </summary>
         private void Finish_Click(object sender, RoutedEventArgs e)
         {
@@ -711,7 +717,7 @@ namespace AirMediaServer
                         RedirectStandardOutput = false,
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
-                        UseShellExecute = false
+                        UseShellExecute = true
                     };
 
                     // Waiting for exit means the old reservation is gone before the new one is
@@ -741,7 +747,7 @@ namespace AirMediaServer
                         RedirectStandardOutput = false,
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
-                        UseShellExecute = false
+                        UseShellExecute = true
                     };
 
                     using (Process reservePortProcess = Process.Start(reservePort))
@@ -760,8 +766,8 @@ namespace AirMediaServer
                     // Reached only when every step above completed without an exception.
                     exitCode = 0;
 
-                    // Close is shown only on this path. Cancel and Finish were hidden when the
-                    // work started.
+                    // Cancel and Finish were hidden when the work started, so Close is shown here
+                    // and after a failed step.
                     this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate
                      {
                          // Show the Close button after we're done
@@ -769,8 +775,14 @@ namespace AirMediaServer
                        OnPropertyChanged("CloseButtonVisibility");
                      }));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate
+                    {
+                        this.showCloseButton = true;
+                        OnPropertyChanged("CloseButtonVisibility");
+                        MessageBox.Show(this, ex.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    }));
                 }
 
             };

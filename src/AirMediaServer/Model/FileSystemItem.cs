@@ -99,10 +99,9 @@ namespace AirMediaServer.Model
         public long LastModified {
             get {
                 if (lastModified == -1) {
-                    // LastWriteTime is local time while the epoch ticks are UTC, so the result is
-                    // shifted by the local offset. Example: 1970-01-02 00:00 gives 864000000000
-                    // ticks / 10000000 = 86400.
-                    lastModified = (new FileInfo(FilePath).LastWriteTime.Ticks - appleDateTimeTicks)
+                    // Both the write time and the epoch ticks are UTC. Example: 1970-01-02 00:00 UTC
+                    // gives 864000000000 ticks / 10000000 = 86400.
+                    lastModified = (new FileInfo(FilePath).LastWriteTimeUtc.Ticks - appleDateTimeTicks)
                         / 10000000L;
                 }
                 return lastModified;
