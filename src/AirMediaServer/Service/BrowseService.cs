@@ -108,7 +108,7 @@ namespace AirMediaServer.Service
         Dictionary<string, object> metadata = (Dictionary<string, object>)track.Value;
         if (!metadata.ContainsKey("Location")) continue;
         String file = MediaFormats.ResolveItunesPath(share.FolderPath, track.Key, share.ShareType);
-        if (!MediaFormats.GetInstance().IsSupportedExtension(Path.GetExtension(file))) continue;
+        if (!MediaFormats.GetInstance().IsSupportedExtension(file)) continue;
         object name, artist;
         metadata.TryGetValue("Name", out name);
         metadata.TryGetValue("Artist", out artist);
