@@ -43,13 +43,13 @@ sealed class CachedVideo
     /// <summary>
     /// The probe of the file; with reload set it is probed again.
     /// </summary>
-    internal ImageDimensions StartTranscode(bool reload)
+    internal ImageDimensions Probe(bool reload)
     {
         lock (probeLock)
         {
             if (dimensions == null || reload)
             {
-                dimensions = ImageDimensions.ParseByteRanges(path);
+                dimensions = ImageDimensions.ProbeFile(path);
             }
             return dimensions;
         }
@@ -60,7 +60,7 @@ sealed class CachedVideo
     /// </summary>
     internal ImageDimensions GetThumbnailSize(bool reload)
     {
-        return StartTranscode(reload);
+        return Probe(reload);
     }
 
     /// <summary>
@@ -137,12 +137,12 @@ sealed class CachedVideo
         }
         if (index < ImmediateItems)
         {
-            StartTranscode(false);
+            Probe(false);
             return true;
         }
         if (Interlocked.Exchange(ref probeQueued, 1) == 0)
         {
-            ThreadPool.QueueUserWorkItem(delegate { StartTranscode(false); });
+            ThreadPool.QueueUserWorkItem(delegate { Probe(false); });
         }
         return false;
     }

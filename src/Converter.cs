@@ -22,38 +22,38 @@ public sealed class Converter : IDisposable
     private string ffmpeg;
     private string segmenter;
 
-    private string adapterName;
-    private string adapterHorizontalResolutions;
-    private int audioFormat;
-    private string segmentsGuid;
-    private int segmentsStartIndex;
-    private int segmentsEndIndex;
+    private string userAgent;
+    private string deviceModel;
+    private int usingCell;
+    private string segmentPrefix;
+    private int startSeconds;
+    private int segmentDuration;
 
     private Thread thread;
     private ConverterCallback conversionEnded;
     private int totalBitrate;
     private string outputDirectory;
-    private int workerCount;
+    private int firstSegmentIndex;
     private int lastSegmentIndex;
     private DateTime lastActivity;
-    private string requestTag;
-    private string clientTag;
+    private string uniqueId;
+    private string clientIPAddress;
     private string inputPath;
     private int encodingQuality;
     private int disposed;
 
-    public Converter(string inMediaPath, string inAdapterName, string inAdapterHorizontalResolutions, int inAudioFormat, string inSegmentsGuid, string inOutputDirectory, int inSegmentsStartIndex, int inPriority, int inSegmentsEndIndex, int inTotalBitrate, string inRequestTag, string inClientTag)
+    public Converter(string inMediaPath, string inUserAgent, string inDeviceModel, int inUsingCell, string inSegmentPrefix, string inOutputDirectory, int inStartSeconds, int inFirstSegmentIndex, int inSegmentDuration, int inTotalBitrate, string inUniqueId, string inClientIPAddress)
     {
-        SetClientTag(inClientTag);
-        SetRequestTag(inRequestTag);
+        SetClientIPAddress(inClientIPAddress);
+        SetUniqueID(inUniqueId);
         SetInputPath(inMediaPath);
-        adapterName = inAdapterName;
-        adapterHorizontalResolutions = inAdapterHorizontalResolutions;
-        audioFormat = inAudioFormat;
-        segmentsStartIndex = inSegmentsStartIndex;
-        SetEncodingQuality(inPriority);
-        segmentsGuid = inSegmentsGuid;
-        segmentsEndIndex = inSegmentsEndIndex;
+        userAgent = inUserAgent;
+        deviceModel = inDeviceModel;
+        usingCell = inUsingCell;
+        startSeconds = inStartSeconds;
+        SetEncodingQuality(inFirstSegmentIndex);
+        segmentPrefix = inSegmentPrefix;
+        segmentDuration = inSegmentDuration;
         thread = null;
         SetTotalBitrate(inTotalBitrate);
         ffmpeg = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "lib", "ffmpeg.exe");
@@ -61,10 +61,10 @@ public sealed class Converter : IDisposable
         SetLastActivity(DateTime.Now);
         segmenterProcess = null;
         ffMpegProcess = null;
-        // inPriority is used a second time here. This worker count becomes the segmenter's last
-        // argument, so it has to be set before LaunchSegmenter runs.
-        SetWorkerCount(inPriority);
-        LastSegmentIndex(inPriority);
+        // inFirstSegmentIndex is used a second time here. It becomes the segmenter's last argument,
+        // so it has to be set before LaunchSegmenter runs.
+        SetFirstSegmentIndex(inFirstSegmentIndex);
+        LastSegmentIndex(inFirstSegmentIndex);
         SetOutputDirectory(inOutputDirectory);
         // A failure to create the directory is swallowed. Both launches still use it as the
         // working directory, and Process.Start throws when that directory is missing, which leaves
@@ -115,14 +115,14 @@ public sealed class Converter : IDisposable
         outputDirectory = value;
     }
 
-    public int GetWorkerCount()
+    public int GetFirstSegmentIndex()
     {
-        return workerCount;
+        return firstSegmentIndex;
     }
 
-    internal void SetWorkerCount(int value)
+    internal void SetFirstSegmentIndex(int value)
     {
-        workerCount = value;
+        firstSegmentIndex = value;
     }
 
     /// <summary>
@@ -148,24 +148,24 @@ public sealed class Converter : IDisposable
         lastActivity = value;
     }
 
-    public string GetRequestTag()
+    public string GetUniqueID()
     {
-        return requestTag;
+        return uniqueId;
     }
 
-    internal void SetRequestTag(string value)
+    internal void SetUniqueID(string value)
     {
-        requestTag = value;
+        uniqueId = value;
     }
 
-    public string GetClientTag()
+    public string GetClientIPAddress()
     {
-        return clientTag;
+        return clientIPAddress;
     }
 
-    internal void SetClientTag(string value)
+    internal void SetClientIPAddress(string value)
     {
-        clientTag = value;
+        clientIPAddress = value;
     }
 
     public string GetInputPath()
@@ -220,10 +220,10 @@ public sealed class Converter : IDisposable
 
     void LaunchSegmenter()
     {
-        // The arguments are "-", then the end index, the quoted guid and the worker count; for
-        // example end 120, guid g and 2 workers give: - 120 "g" 2. Stdin is redirected because the
-        // worker thread writes ffmpeg's stream into it.
-        string arguments = string.Format(CultureInfo.InvariantCulture, "- {0} \"{1}\" {2}", segmentsEndIndex, segmentsGuid, GetWorkerCount());
+        // The arguments are "-", then the segment duration, the quoted segment prefix and the first
+        // segment index; for example 5 seconds, prefix video-640 and index 3 give: - 5 "video-640" 3.
+        // Stdin is redirected because the worker thread writes ffmpeg's stream into it.
+        string arguments = string.Format(CultureInfo.InvariantCulture, "- {0} \"{1}\" {2}", segmentDuration, segmentPrefix, GetFirstSegmentIndex());
         Debug.WriteLine(string.Format(CultureInfo.InvariantCulture, "Launching segmenter with options: {0}", arguments));
         App.GetAppTracer().TraceEvent(TraceEventType.Start, 0, "Launching Segmenter");
         ProcessStartInfo info = new ProcessStartInfo(segmenter, arguments);
@@ -277,13 +277,13 @@ public sealed class Converter : IDisposable
     /// </summary>
     private Size CalculateDownscaleSize()
     {
-        Size dims = MediaFormats.GetScreenSize(adapterName, adapterHorizontalResolutions, true);
-        ImageDimensions info = MediaFormats.GetVideoSource(GetInputPath(), adapterName);
+        Size dims = MediaFormats.GetScreenSize(userAgent, deviceModel, true);
+        ImageDimensions info = MediaFormats.GetVideoSource(GetInputPath(), userAgent);
         int width = (int)info.GetWidth();
 
-        // For adapter names containing "Bada", in any case, the native width replaces the reported
+        // For user agents containing "Bada", in any case, the native width replaces the reported
         // one.
-        if (adapterName.IndexOf("Bada", StringComparison.InvariantCultureIgnoreCase) != -1)
+        if (userAgent.IndexOf("Bada", StringComparison.InvariantCultureIgnoreCase) != -1)
         {
             info.SetWidth(info.GetNativeWidth());
             width = (int)info.GetNativeWidth();
@@ -353,7 +353,7 @@ public sealed class Converter : IDisposable
 
         // Stream maps are added only when both a video and an audio index are known; otherwise
         // ffmpeg's default stream selection applies.
-        ImageDimensions info = MediaFormats.GetVideoSource(GetInputPath(), adapterName);
+        ImageDimensions info = MediaFormats.GetVideoSource(GetInputPath(), userAgent);
         string streamMaps = string.Empty;
         if (info.GetAudioStreamIndex() != -1 && info.GetVideoStreamIndex() != -1)
         {
@@ -370,17 +370,17 @@ public sealed class Converter : IDisposable
         // 192 kbit/s of the total is reserved for audio. -bt gets the rest and -b gets 80% of it;
         // for example a total of 1192 gives -bt 1000k and -b 800k, and 1193 gives -b 800.8k with
         // an invariant decimal point. The trailing "-" sends the stream to stdout, and -async is 0
-        // for audio-only input. Audio format 1 uses 160k for audio-only input and 64k otherwise,
-        // format 0 uses 160k, and any other value uses 100k; with no audio stream, -an is passed.
+        // for audio-only input. usingCell 1 uses 160k for audio-only input and 64k otherwise, 0
+        // uses 160k, and any other value uses 100k; with no audio stream, -an is passed.
         string arguments = string.Format(CultureInfo.InvariantCulture, "-analyzeduration 100000000 -async {8} -ss {0} -i \"{1}\" -threads {2} -flags2 +fast -flags +loop -g 30 -keyint_min 1 -bf 0 -b_strategy 0 -cmp +chroma -deblockalpha 0 -deblockbeta 0 -refs 1 -coder 0 -me_range 16 -subq 5 -partitions +parti4x4+parti8x8+partp8x8 -trellis 0 -sc_threshold 40 -i_qfactor 0.71 -qcomp 0.6 -y -f mpegts -vcodec libx264 -bufsize 1024k -bt {3}k -b {4}k {5} {6} -qmax 48 -qmin 2 {7}-",
-            segmentsStartIndex,
+            startSeconds,
             GetInputPath(),
             threadCount,
             GetTotalBitrate() - 192,
             ((GetTotalBitrate() - 192) * 0.8),
             scalingOptions,
             streamMaps,
-            info.GetAudioStreamIndex() == -1 ? "-an " : string.Format(CultureInfo.InvariantCulture, "-acodec aac -strict experimental -ab {0}k -ar 48000 -ac 2 ", (audioFormat == 1) ? (info.GetVideoStreamIndex() == -1 ? 160 : 64) : (audioFormat == 0) ? 160 : 100),
+            info.GetAudioStreamIndex() == -1 ? "-an " : string.Format(CultureInfo.InvariantCulture, "-acodec aac -strict experimental -ab {0}k -ar 48000 -ac 2 ", (usingCell == 1) ? (info.GetVideoStreamIndex() == -1 ? 160 : 64) : (usingCell == 0) ? 160 : 100),
             info.GetVideoStreamIndex() == -1 ? 0 : 1);
 
         Debug.WriteLine(string.Format(CultureInfo.InvariantCulture, "Launching FFMpeg with command line: {0}", arguments));
@@ -527,7 +527,7 @@ public sealed class Converter : IDisposable
         // Kill ffmpeg
         if (ffMpegProcess != null)
         {
-            App.GetAppTracer().TraceEvent(TraceEventType.Stop, 0, "Stopping ffMPEG for {0}", segmentsGuid);
+            App.GetAppTracer().TraceEvent(TraceEventType.Stop, 0, "Stopping ffMPEG for {0}", segmentPrefix);
             try { ffMpegProcess.Exited -= new EventHandler(ffMpegProcess_Exited); if (!ffMpegProcess.HasExited) { ffMpegProcess.Kill(); } } catch { }
             try { if (!ffMpegProcess.HasExited) { ffMpegProcess.WaitForExit(5000); } } catch { }
             try {ffMpegProcess.Close(); } catch { }
@@ -537,7 +537,7 @@ public sealed class Converter : IDisposable
         // Kill segmenter
         if (segmenterProcess != null)
         {
-            App.GetAppTracer().TraceEvent(TraceEventType.Stop, 0, "Stopping segmenter for {0}", segmentsGuid);
+            App.GetAppTracer().TraceEvent(TraceEventType.Stop, 0, "Stopping segmenter for {0}", segmentPrefix);
             try { segmenterProcess.Exited -= new EventHandler(SegmenterExited);if (!segmenterProcess.HasExited) { segmenterProcess.Kill(); } } catch { }
             try { if (!segmenterProcess.HasExited) { segmenterProcess.WaitForExit(5000); } } catch { }
             try { segmenterProcess.Close(); } catch { }

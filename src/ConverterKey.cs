@@ -39,41 +39,41 @@ sealed class ConverterKey
 }
 
 /// <summary>
-/// A pending converter stop: the converter's key, the delay in seconds and the client label.
+/// A pending converter stop: the converter's key, the delay in seconds and the client key.
 /// </summary>
 sealed class EntryRecord
 {
-    private ConverterKey source;
-    private int count;
-    private string label;
+    private ConverterKey converterKey;
+    private int delay;
+    private string clientKey;
 
-    internal ConverterKey GetSource()
+    internal ConverterKey GetConverterKey()
     {
-        return source;
+        return converterKey;
     }
 
-    internal void SetSource(ConverterKey value)
+    internal void SetConverterKey(ConverterKey value)
     {
-        source = value;
+        converterKey = value;
     }
 
-    internal int GetCount()
+    internal int GetDelay()
     {
-        return count;
+        return delay;
     }
 
-    internal void SetCount(int value)
+    internal void SetDelay(int value)
     {
-        count = value;
+        delay = value;
     }
 
-    internal string GetLabel()
+    internal string GetClientKey()
     {
-        return label;
+        return clientKey;
     }
 
-    internal void SetLabel(string value)
+    internal void SetClientKey(string value)
     {
-        label = value;
+        clientKey = value;
     }
 }

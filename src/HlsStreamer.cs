@@ -23,9 +23,9 @@ internal sealed class HlsStreamer {
 
 	private string clientIPAddress;
 	private string uniqueId;
-	private int hlsVersion;
+	private int usingCell;
 	private string clientUserAgent;
-	private string deviceUserAgent;
+	private string deviceModel;
 	/// <summary>
 	/// Shared across all requests and keyed as "uniqueId-bitrate", so one converter runs per stream
 	/// and bitrate; access is guarded by locking the dictionary itself.
@@ -36,10 +36,10 @@ internal sealed class HlsStreamer {
 	/// </summary>
 	private static Dictionary<string, ConverterKey> userConvertersKeyMaps = new Dictionary<string, ConverterKey>();
 
-	internal HlsStreamer(string uid, string user_agent, int hlsversion) {
+	internal HlsStreamer(string uid, string model, int usingCell) {
 		uniqueId = uid;
-		deviceUserAgent = user_agent;
-		hlsVersion = hlsversion;
+		deviceModel = model;
+		this.usingCell = usingCell;
 		try {
 			clientIPAddress = ClientIPAddress();
 			clientUserAgent = WebOperationContext.Current.IncomingRequest.UserAgent;
@@ -82,7 +82,7 @@ internal sealed class HlsStreamer {
 					// not ok - check if global transcode still ongoing
 					if (this.ConverterExists(httpBitrate)) {
 						Converter converter = this.GetConverter(httpBitrate);
-						int diff = index - converter.GetWorkerCount();
+						int diff = index - converter.GetFirstSegmentIndex();
 						if (diff >= 0 && diff <= 6) {
 							// ok, normal delay in transcoding, allow a grace period here
 							DateTime now = DateTime.Now;
@@ -119,10 +119,10 @@ internal sealed class HlsStreamer {
 		string nextTargetFileSegment = Path.Combine(outputPath, String.Format(CultureInfo.InvariantCulture, "{0}-{1}.ts", fileName, (index + 1))); ;
 
 		// is there a segment after this one?
-		ImageDimensions byteRange = ImageDimensions.ParseByteRanges(fileKey);
+		ImageDimensions media = ImageDimensions.ProbeFile(fileKey);
 		// Segments are 5 seconds long and numbered from 1. Example: a 23 s source has segments 1 to
 		// 5, so indexes up to 4 have a next one, since 4 < 23/5 = 4.6 but 5 is not.
-		bool hasNextSegment = (index < byteRange.TotalDuration().TotalSeconds / 5);
+		bool hasNextSegment = (index < media.TotalDuration().TotalSeconds / 5);
 
 		if (File.Exists(targetFileSegment)) {
 			if (ConverterExists(httpBitrate)) {
@@ -143,7 +143,7 @@ internal sealed class HlsStreamer {
 			// start a converter, if it isn't already running
 			if (ConverterExists(httpBitrate)) {
 				Converter converter = this.GetConverter(httpBitrate);
-				int diff = index - converter.GetWorkerCount();
+				int diff = index - converter.GetFirstSegmentIndex();
 				// The running converter is reused only if the request is not behind its start and
 				// at most 6 segments past the last served one; otherwise it restarts at the
 				// requested position.
@@ -177,7 +177,7 @@ internal sealed class HlsStreamer {
 				GC.Collect();
 				// Starts encoding at (index - 1) * 5 seconds, so index 1 begins at 0 s, and produces
 				// segments numbered from index onward.
-				Converter converter = new Converter(fileKey, clientUserAgent, deviceUserAgent, hlsVersion, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
+				Converter converter = new Converter(fileKey, clientUserAgent, deviceModel, usingCell, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
 				converter.AddDisposeHandler(new ConverterCallback(this.ConversionEndedHandler));
 				this.AddConverter(converter);
 			}
@@ -192,7 +192,7 @@ internal sealed class HlsStreamer {
 
 	private void ConversionEndedHandler(Converter converter) {
 		ConverterKey info = new ConverterKey();
-		info.SetUniqueID(converter.GetRequestTag());
+		info.SetUniqueID(converter.GetUniqueID());
 		info.SetBitRate(converter.GetTotalBitrate());
 		lock (userConverters) {
 			// A restart may already have put a new converter under the same key; that one stays.
@@ -202,25 +202,25 @@ internal sealed class HlsStreamer {
 	}
 
 	internal Stream OpenPlaylist(string path, string fileKey) {
-		int httpBitrate = MediaFormats.GetMaxVideoBitrate(clientUserAgent, deviceUserAgent, hlsVersion);
+		int httpBitrate = MediaFormats.GetMaxVideoBitrate(clientUserAgent, deviceModel, usingCell);
 		// Starts transcoding segment 1 before the playlist is returned, so the first segment fetch
 		// finds the work already under way.
 		OnNewSegmentEndRequested(path, fileKey, 1, false, httpBitrate);
 		double duration = MediaFormats.GetVideoSource(fileKey, clientUserAgent).TotalDuration().TotalSeconds;
-		return BuildPlaylist(path, duration, httpBitrate, uniqueId, deviceUserAgent, hlsVersion, clientUserAgent);
+		return BuildPlaylist(path, duration, httpBitrate, uniqueId, deviceModel, usingCell, clientUserAgent);
 	}
 
-	private static Stream BuildPlaylist(string path, double duration, int httpBitrate, string uid, string user_agent, int hlsversion, string requestUserAgent) {
+	private static Stream BuildPlaylist(string path, double duration, int httpBitrate, string uid, string model, int usingCell, string requestUserAgent) {
 		// Example: 23 s gives 4 full 5 s entries and a last entry of 3 s at index 5.
 		int segmentCount = (int)(duration / 5);
 		StringBuilder playlist = new StringBuilder(String.Format(CultureInfo.InvariantCulture, "#EXTM3U\r\n#EXT-X-TARGETDURATION:{0}\r\n", 5));
 		int index = 1;
 		for (; index < segmentCount + 1; index++) {
-			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", 5, MediaFormats.BuildStreamUrl(path, index, httpBitrate, uid, user_agent, hlsversion, requestUserAgent));
+			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", 5, MediaFormats.BuildStreamUrl(path, index, httpBitrate, uid, model, usingCell, requestUserAgent));
 		}
 		// the last segment holds what is left over
 		if (duration % 5 > 0) {
-			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", (int)(duration % 5), MediaFormats.BuildStreamUrl(path, index, httpBitrate, uid, user_agent, hlsversion, requestUserAgent));
+			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", (int)(duration % 5), MediaFormats.BuildStreamUrl(path, index, httpBitrate, uid, model, usingCell, requestUserAgent));
 		}
 		playlist.Append("#EXT-X-ENDLIST\r\n");
 		WebOperationContext.Current.OutgoingResponse.ContentType = "application/x-mpegURL";
@@ -250,18 +250,18 @@ internal sealed class HlsStreamer {
 	}
 
 	internal bool ConverterExists(int httpBitrate) {
-		string arbKey = uniqueId + "-" + httpBitrate;
+		string mapKey = uniqueId + "-" + httpBitrate;
 		lock (userConverters) {
-			return userConverters.ContainsKey(arbKey);
+			return userConverters.ContainsKey(mapKey);
 		}
 	}
 
 	internal Converter GetConverter(int httpBitrate) {
-		string arbKey = uniqueId + "-" + httpBitrate;
+		string mapKey = uniqueId + "-" + httpBitrate;
 		Converter converter;
 		lock (userConverters) {
-			if (userConverters.ContainsKey(arbKey)) {
-				converter = userConverters[arbKey];
+			if (userConverters.ContainsKey(mapKey)) {
+				converter = userConverters[mapKey];
 				return converter;
 			}
 		}
@@ -271,12 +271,12 @@ internal sealed class HlsStreamer {
 	internal void AddConverter(Converter converter) {
 		ConverterKey info = new ConverterKey();
 		info.SetBitRate(converter.GetTotalBitrate());
-		info.SetUniqueID(converter.GetRequestTag());
+		info.SetUniqueID(converter.GetUniqueID());
 		lock (userConverters) {
 			userConverters[info.GetKey()] = converter;
 		}
 		lock (userConvertersKeyMaps) {
-			userConvertersKeyMaps[converter.GetClientTag()] = info;
+			userConvertersKeyMaps[converter.GetClientIPAddress()] = info;
 		}
 	}
 
@@ -285,15 +285,15 @@ internal sealed class HlsStreamer {
 	/// so the caller is not blocked; asynchronous also deletes the output folder when the setting
 	/// allows.
 	/// </summary>
-	private static void DeleteConverter(string arbKey, bool asynchronous) {
-		App.GetAppTracer().TraceEvent(TraceEventType.Verbose, 0, "----- deleting converter {0}---", arbKey);
+	private static void DeleteConverter(string mapKey, bool asynchronous) {
+		App.GetAppTracer().TraceEvent(TraceEventType.Verbose, 0, "----- deleting converter {0}---", mapKey);
 		Converter converter = null;
 
 		lock (userConverters) {
-			if (userConverters.ContainsKey(arbKey)) {
-				converter = userConverters[arbKey];
+			if (userConverters.ContainsKey(mapKey)) {
+				converter = userConverters[mapKey];
 				converter.Dispose();
-				userConverters.Remove(arbKey);
+				userConverters.Remove(mapKey);
 			}
 		}
 
@@ -358,8 +358,8 @@ internal sealed class HlsStreamer {
 
 	{
 		IList pack = (IList)state;
-		int port = (int)pack[0];
-		string bitrateAndUID = (string)pack[1];
+		int delay = (int)pack[0];
+		string clientKey = (string)pack[1];
 
 		try {
 			Thread.Sleep(3000);
@@ -370,27 +370,27 @@ internal sealed class HlsStreamer {
 		GC.Collect();
 		ConverterKey info = null;
 		lock (userConvertersKeyMaps) {
-			if (userConvertersKeyMaps.ContainsKey(bitrateAndUID)) {
-				info = userConvertersKeyMaps[bitrateAndUID];
+			if (userConvertersKeyMaps.ContainsKey(clientKey)) {
+				info = userConvertersKeyMaps[clientKey];
 			}
 		}
 		if (info != null) {
 			
 			// A delay of 0 stops the converter on this thread; any other value delays that many
 			// seconds on a new thread.
-			if (port == 0) {
+			if (delay == 0) {
 				EntryRecord record = new EntryRecord();
-				record.SetSource(info);
-				record.SetCount(port);
-				record.SetLabel(bitrateAndUID);
+				record.SetConverterKey(info);
+				record.SetDelay(delay);
+				record.SetClientKey(clientKey);
 				TranscodingThreadStopped(record);
 				return;
 			}
 			Thread t = new Thread(new ParameterizedThreadStart(TranscodingThreadStopped));
 			EntryRecord pending = new EntryRecord();
-			pending.SetSource(info);
-			pending.SetCount(port);
-			pending.SetLabel(bitrateAndUID);
+			pending.SetConverterKey(info);
+			pending.SetDelay(delay);
+			pending.SetClientKey(clientKey);
 			t.Start(pending);
 		}
 	}
@@ -399,8 +399,8 @@ internal sealed class HlsStreamer {
 
 	{
 		IList pack = (IList)state;
-		int port = (int)pack[0];
-		string bitrateAndUID = (string)pack[1];
+		int delay = (int)pack[0];
+		string clientKey = (string)pack[1];
 		ConverterKey info = (ConverterKey)pack[2];
 
 		try {
@@ -411,19 +411,19 @@ internal sealed class HlsStreamer {
 		// go clean up and others from here...
 		GC.Collect();
 		if (info != null) {
-			if (port == 0) {
+			if (delay == 0) {
 				EntryRecord record = new EntryRecord();
-				record.SetSource(info);
-				record.SetCount(port);
-				record.SetLabel(bitrateAndUID);
+				record.SetConverterKey(info);
+				record.SetDelay(delay);
+				record.SetClientKey(clientKey);
 				TranscodingThreadStopped(record);
 				return;
 			}
 			Thread t = new Thread(new ParameterizedThreadStart(TranscodingThreadStopped));
 			EntryRecord pending = new EntryRecord();
-			pending.SetSource(info);
-			pending.SetCount(port);
-			pending.SetLabel(bitrateAndUID);
+			pending.SetConverterKey(info);
+			pending.SetDelay(delay);
+			pending.SetClientKey(clientKey);
 			t.Start(pending);
 		}
 	}
@@ -432,31 +432,31 @@ internal sealed class HlsStreamer {
 	/// Matches converter keys by prefix; if no key matches, info stays null and CleanUp does
 	/// nothing.
 	/// </summary>
-	internal static void RestartByPrefix(int port, string bitrateAndUID) {
+	internal static void StopByPrefix(int delay, string uniqueIdPrefix) {
 		ConverterKey info = null;
 		lock (userConverters) {
 			foreach (string key in userConverters.Keys) {
-				if (key.StartsWith(bitrateAndUID)) {
+				if (key.StartsWith(uniqueIdPrefix)) {
 					Converter converter = userConverters[key];
 					info = new ConverterKey();
 					info.SetBitRate(converter.GetTotalBitrate());
-					info.SetUniqueID(converter.GetRequestTag());
+					info.SetUniqueID(converter.GetUniqueID());
 					break;
 				}
 			}
 		}
 		Thread t = new Thread(new ParameterizedThreadStart(CleanUp));
 		ArrayList pack = new ArrayList();
-		pack.Add(port);
+		pack.Add(delay);
 		pack.Add(ClientIPAddress());
 		pack.Add(info);
 		t.Start(pack);
 	}
 
-	internal static void RestartByIndex(int port) {
+	internal static void StopByClient(int delay) {
 		Thread t = new Thread(new ParameterizedThreadStart(CleanUpByClient));
 		ArrayList pack = new ArrayList();
-		pack.Add(port);
+		pack.Add(delay);
 		pack.Add(ClientIPAddress());
 		t.Start(pack);
 	}
@@ -466,12 +466,12 @@ internal sealed class HlsStreamer {
 		EntryRecord typedPack = pack as EntryRecord;
 
 		// wait a small delay first
-		if (typedPack.GetCount() != 0) {
-			Thread.Sleep(typedPack.GetCount() * 1000);
+		if (typedPack.GetDelay() != 0) {
+			Thread.Sleep(typedPack.GetDelay() * 1000);
 		}
 
 		// found it, time to kill the connection
-		RemoveConverters(typedPack.GetSource(), typedPack.GetLabel(), true);
+		RemoveConverters(typedPack.GetConverterKey(), typedPack.GetClientKey(), true);
 	}
 
 	/// <summary>
@@ -480,7 +480,7 @@ internal sealed class HlsStreamer {
 	/// async true, only the single converter for info is deleted.
 	/// </summary>
 	internal static void RemoveConverters(ConverterKey info, string clientKey, bool async) {
-		string arbKey = info.GetKey();
+		string mapKey = info.GetKey();
 		if (!async) {
 			if (clientKey != null) {
 				string key = null;
@@ -505,11 +505,11 @@ internal sealed class HlsStreamer {
 				}
 			}
 			else {
-				DeleteConverter(arbKey, false);
+				DeleteConverter(mapKey, false);
 			}
 		}
 		else {
-			DeleteConverter(arbKey, true);
+			DeleteConverter(mapKey, true);
 		}
 	}
 

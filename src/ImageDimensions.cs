@@ -74,7 +74,7 @@ sealed class ImageDimensions
     /// Runs "ffmpeg -i path" and reads the duration and streams from what it prints on stderr.
     /// Cover pictures (attached pic) are not taken for the video stream.
     /// </summary>
-    internal static ImageDimensions ParseByteRanges(string path)
+    internal static ImageDimensions ProbeFile(string path)
     {
         ImageDimensions result = new ImageDimensions();
         string output;

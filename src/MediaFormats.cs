@@ -117,7 +117,7 @@ public sealed class MediaFormats
                                                            ".aiff"
                                                        };
 
-    private static HashSet<string> m_badaSupportExt = new HashSet<string>
+    private static HashSet<string> m_badaHvgaSupportExt = new HashSet<string>
                                                           {
                                                               ".3gp",
                                                               ".mp4",
@@ -127,7 +127,7 @@ public sealed class MediaFormats
                                                               ".mov"
                                                           };
 
-    private static HashSet<string> m_badaSupportExt2 = new HashSet<string>
+    private static HashSet<string> m_badaWvgaSupportExt = new HashSet<string>
                                                            {
                                                                ".3gp",
                                                                ".mp4",
@@ -399,11 +399,11 @@ public sealed class MediaFormats
         {
             if (WebOperationContext.Current.IncomingRequest.UserAgent.IndexOf("WVGA") != -1) 
             {
-                return (!fileName.StartsWith(".")) && m_badaSupportExt2.Contains(Path.GetExtension(fileName).ToLowerInvariant());
+                return (!fileName.StartsWith(".")) && m_badaWvgaSupportExt.Contains(Path.GetExtension(fileName).ToLowerInvariant());
             }
             else
             {
-                return (!fileName.StartsWith(".")) && m_badaSupportExt.Contains(Path.GetExtension(fileName).ToLowerInvariant());
+                return (!fileName.StartsWith(".")) && m_badaHvgaSupportExt.Contains(Path.GetExtension(fileName).ToLowerInvariant());
             }
         }
         else
@@ -472,7 +472,7 @@ public sealed class MediaFormats
         {
             if (userAgent.IndexOf("HVGA", StringComparison.InvariantCultureIgnoreCase) == -1)
             {
-                if (m_badaSupportExt2.Contains(ext))
+                if (m_badaWvgaSupportExt.Contains(ext))
                 {
                     return MediaType.Video;
                 }
@@ -483,7 +483,7 @@ public sealed class MediaFormats
             }
             else
             {
-                if (m_badaSupportExt.Contains(ext))
+                if (m_badaHvgaSupportExt.Contains(ext))
                 {
                     return MediaType.Video;
                 }
@@ -674,14 +674,14 @@ public sealed class MediaFormats
         }
     }
 
-    internal static int GetMaxVideoBitrate(string fullUserAgentString, string deviceInfo, int preloadFlag)
+    internal static int GetMaxVideoBitrate(string fullUserAgentString, string deviceInfo, int usingCell)
     {
-        // preload mode, quickly return
-        if (preloadFlag == 1)
+        // over a cell or an external network the configured bitrate applies
+        if (usingCell == 1)
         {
             return RegistrySettings.GetInstance().GetBitrateOver3G();
         }
-        else if (preloadFlag == 2)
+        else if (usingCell == 2)
         {
             return RegistrySettings.GetInstance().GetBitrateOverExternalWiFi();
         }
@@ -827,7 +827,7 @@ public sealed class MediaFormats
             }
         }
 
-        string altInfo;
+        string url;
         if (operation == ServiceOperation.Transcode)
         {
             // get file information
@@ -861,7 +861,7 @@ public sealed class MediaFormats
             {
                 if (fullUserAgentString.IndexOf("HVGA", StringComparison.InvariantCultureIgnoreCase) != -1)
                 {
-                    altInfo = String.Format(
+                    url = String.Format(
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}/video.m3u8?id={1}&p={2}&m=HVGA",
                                 operation,
@@ -870,7 +870,7 @@ public sealed class MediaFormats
                 }
                 else
                 {
-                    altInfo = String.Format(
+                    url = String.Format(
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}/video.m3u8?id={1}&p={2}&m=WVGA",
                                 operation,
@@ -880,7 +880,7 @@ public sealed class MediaFormats
             }
             else
             {
-                altInfo = String.Format(
+                url = String.Format(
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}/video.m3u8?id={1}&p={2}",
                                 operation,
@@ -894,7 +894,7 @@ public sealed class MediaFormats
             {
                 if (fullUserAgentString.IndexOf("HVGA", StringComparison.InvariantCultureIgnoreCase) != -1)
                 {
-                    altInfo = String.Format(
+                    url = String.Format(
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}?id={1}&m=HVGA",
                                 ServiceOperation.Photo,
@@ -902,7 +902,7 @@ public sealed class MediaFormats
                 }
                 else
                 {
-                    altInfo = String.Format(
+                    url = String.Format(
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}?id={1}&m=WVGA",
                                 ServiceOperation.Photo,
@@ -911,7 +911,7 @@ public sealed class MediaFormats
             }
             else
             {
-                altInfo = String.Format(
+                url = String.Format(
                             CultureInfo.InvariantCulture,
                             "/AMS/Content/{0}?id={1}",
                             ServiceOperation.Photo,
@@ -924,7 +924,7 @@ public sealed class MediaFormats
             {
                 if (fullUserAgentString.IndexOf("HVGA", StringComparison.InvariantCultureIgnoreCase) != -1)
                 {
-                    altInfo = String.Format(
+                    url = String.Format(
                         CultureInfo.InvariantCulture,
                         "/AMS/Content/{0}?id={1}&m=HVGA",
                         operation,
@@ -932,7 +932,7 @@ public sealed class MediaFormats
                 }
                 else
                 {
-                    altInfo = String.Format(
+                    url = String.Format(
                         CultureInfo.InvariantCulture,
                         "/AMS/Content/{0}?id={1}&m={2}",
                         operation,
@@ -942,7 +942,7 @@ public sealed class MediaFormats
             }
             else
             {
-                altInfo = String.Format(
+                url = String.Format(
                     CultureInfo.InvariantCulture,
                     "/AMS/Content/{0}?id={1}",
                     operation,
@@ -950,18 +950,18 @@ public sealed class MediaFormats
             }
         }
 
-        return altInfo;
+        return url;
     }
 
     internal static string BuildStreamUrl(string subPath, 
-                                          int bandwidth, 
-                                          int segDurSec, 
-                                          string streamNameOrg, 
-                                          string streamName,
-                                          int channelCount,
+                                          int segmentIndex, 
+                                          int bitrate, 
+                                          string sessionId, 
+                                          string deviceModel,
+                                          int usingCell,
                                           string fullUserAgentString)
     {
-        if (streamName != null)
+        if (deviceModel != null)
         {
             if (fullUserAgentString.IndexOf("Bada", StringComparison.InvariantCultureIgnoreCase) != -1)
             {
@@ -969,12 +969,12 @@ public sealed class MediaFormats
                                     CultureInfo.InvariantCulture,
                                     "/AMS/Content/{0}/video-{3}-{1}.ts?id={2}&p={4}&m={5}&c={6}&m={7}",
                                     ServiceOperation.Stream,
-                                    bandwidth,
+                                    segmentIndex,
                                     Uri.EscapeDataString(subPath),
-                                    segDurSec,
-                                    streamNameOrg,
-                                    streamName,
-                                    channelCount,
+                                    bitrate,
+                                    sessionId,
+                                    deviceModel,
+                                    usingCell,
                                     fullUserAgentString.IndexOf("HVGA", StringComparison.InvariantCultureIgnoreCase) != -1 ? "HVGA" : "WVGA");
             }
             else
@@ -983,12 +983,12 @@ public sealed class MediaFormats
                                     CultureInfo.InvariantCulture,
                                     "/AMS/Content/{0}/video-{3}-{1}.ts?id={2}&p={4}&m={5}&c={6}",
                                     ServiceOperation.Stream,
-                                    bandwidth,
+                                    segmentIndex,
                                     Uri.EscapeDataString(subPath),
-                                    segDurSec,
-                                    streamNameOrg,
-                                    streamName,
-                                    channelCount);
+                                    bitrate,
+                                    sessionId,
+                                    deviceModel,
+                                    usingCell);
             }
         }
 
@@ -998,11 +998,11 @@ public sealed class MediaFormats
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}/video-{3}-{1}.ts?id={2}&p={4}&c={5}&m={6}",
                                 ServiceOperation.Stream,
-                                bandwidth,
+                                segmentIndex,
                                 Uri.EscapeDataString(subPath),
-                                segDurSec,
-                                streamNameOrg,
-                                channelCount,
+                                bitrate,
+                                sessionId,
+                                usingCell,
                                 fullUserAgentString.IndexOf("HVGA", StringComparison.InvariantCultureIgnoreCase) != -1 ? "HVGA" : "WVGA");
         }
         else
@@ -1011,38 +1011,38 @@ public sealed class MediaFormats
                                 CultureInfo.InvariantCulture,
                                 "/AMS/Content/{0}/video-{3}-{1}.ts?id={2}&p={4}&c={5}",
                                 ServiceOperation.Stream,
-                                bandwidth,
+                                segmentIndex,
                                 Uri.EscapeDataString(subPath),
-                                segDurSec,
-                                streamNameOrg,
-                                channelCount);
+                                bitrate,
+                                sessionId,
+                                usingCell);
         }
     }
 
-    internal static ImageDimensions GetVideoSource(string item, string filePath)
+    internal static ImageDimensions GetVideoSource(string filePath, string userAgent)
     {
         string key = String.Format(
                      CultureInfo.InvariantCulture,
                      "file://{0}/{1}",
-                     item,
-                     filePath);
+                     filePath,
+                     userAgent);
         FileSystemItem si = MemoryCache.Default[key] as FileSystemItem;
         CachedVideo videofile;
         if (si == null)
         {
-            videofile = new CachedVideo(item);
+            videofile = new CachedVideo(filePath);
         }
         else
         {
             videofile = si.VideoFile;
             if (videofile == null)
             {
-                videofile = new CachedVideo(item);
+                videofile = new CachedVideo(filePath);
                 si.VideoFile = videofile;
             }
         }
 
-        return videofile.StartTranscode(false);
+        return videofile.Probe(false);
     }
 
     internal static System.Drawing.Bitmap LoadBitmapFromFile(string filepath)
@@ -1148,23 +1148,23 @@ public sealed class MediaFormats
     }
 
     // Customized Object to HTML
-    internal static void AppendObjectDetails(object o, StringBuilder sb, bool lable)
+    internal static void AppendObjectDetails(object o, StringBuilder sb, bool asList)
     {
-        if (lable)
+        if (asList)
         {
             sb.Append("<ul>");
         }
 
         if ((o is string) || (o is int) || (o is long) || (o is double))
         {
-            if (lable)
+            if (asList)
             {
                 sb.Append("<li>");
             }
 
             sb.Append(WebUtility.HtmlEncode(o.ToString()));
 
-            if (lable)
+            if (asList)
             {
                 sb.Append("</li>");
             }
@@ -1241,7 +1241,7 @@ public sealed class MediaFormats
             }
         }
 
-        if (lable)
+        if (asList)
         {
             sb.Append("</ul>");
         }

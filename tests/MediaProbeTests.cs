@@ -56,7 +56,7 @@ namespace AirMediaServer.Tests
         [Fact]
         public void ProbeReadsDurationSizeAndStreamIndexes()
         {
-            ImageDimensions clip = ImageDimensions.ParseByteRanges(media.Clip);
+            ImageDimensions clip = ImageDimensions.ProbeFile(media.Clip);
             Assert.InRange(clip.TotalDuration().TotalSeconds, 1.9, 2.2);
             Assert.Equal(320, clip.GetWidth());
             Assert.Equal(240, clip.GetHeight());
@@ -64,13 +64,13 @@ namespace AirMediaServer.Tests
             Assert.Equal(1, clip.GetAudioStreamIndex());
 
             // No sound: audio index -1; SAR 4:3 stretches the display width, not the coded one.
-            ImageDimensions silent = new CachedVideo(media.Silent).StartTranscode(false);
+            ImageDimensions silent = new CachedVideo(media.Silent).Probe(false);
             Assert.Equal(-1, silent.GetAudioStreamIndex());
             Assert.Equal(0, silent.GetVideoStreamIndex());
             Assert.Equal(427, silent.GetWidth());
             Assert.Equal(320, silent.GetNativeWidth());
 
-            ImageDimensions unreadable = ImageDimensions.ParseByteRanges(media.NotMedia);
+            ImageDimensions unreadable = ImageDimensions.ProbeFile(media.NotMedia);
             Assert.Equal(TimeSpan.Zero, unreadable.TotalDuration());
             Assert.Equal(0, unreadable.GetWidth());
             Assert.Equal(-1, unreadable.GetVideoStreamIndex());
@@ -89,7 +89,7 @@ namespace AirMediaServer.Tests
                 frame.Position = 0;
                 frame.CopyTo(file);
             }
-            ImageDimensions size = ImageDimensions.ParseByteRanges(frameFile);
+            ImageDimensions size = ImageDimensions.ProbeFile(frameFile);
             Assert.Equal(160, size.GetWidth());
             Assert.Equal(120, size.GetHeight());
 

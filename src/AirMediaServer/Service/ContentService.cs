@@ -395,13 +395,13 @@ namespace AirMediaServer.Service
     public String StopTranscoding(String id, String p, String model, Int32 usingCell)
     {
       App.GetAppTracer().TraceInformation("StopTranscoding: {0} @ {1}", id, p);
-      HlsStreamer.RestartByPrefix(1, p);
+      HlsStreamer.StopByPrefix(1, p);
       return "0";
     }
 
     public String Teardown(String id, String p, String model, Int32 usingCell)
     {
-      HlsStreamer.RestartByIndex(1);
+      HlsStreamer.StopByClient(1);
       return "0";
     }
 
