@@ -29,7 +29,7 @@ namespace AirMediaServer.Service
       }
     };
     private static ThumbnailProvider thumbnails = new ThumbnailProvider();
-    private static bool Win7OrLowerOpsys = Environment.OSVersion.Version.Major < 6;
+    private static bool PreVistaOpsys = Environment.OSVersion.Version.Major < 6;
 
     public String Test()
     {
@@ -76,7 +76,7 @@ namespace AirMediaServer.Service
       }
       MediaType type = MediaFormats.GetMediaType(path);
 
-      if (type == MediaType.Photo && Win7OrLowerOpsys) 
+      if (type == MediaType.Photo && PreVistaOpsys) 
       {
         Image image = MediaFormats.LoadBitmapFromFile(path);
         try
@@ -90,7 +90,7 @@ namespace AirMediaServer.Service
         }
       }
       else if ((type == MediaType.Video || type == MediaType.LiveVideo) && position != 0.0 ||
-        (type == MediaType.Video || type == MediaType.LiveVideo) && Win7OrLowerOpsys)
+        (type == MediaType.Video || type == MediaType.LiveVideo) && PreVistaOpsys)
       {
         CachedVideo attribs = new CachedVideo(path);
 
@@ -156,7 +156,7 @@ namespace AirMediaServer.Service
         MemoryCache.Default.Set(key, data, policy);
 
         // Write thumbnail data.
-        return ResizeAndRateLimitContentStreamObsolete(new MemoryStream(data));
+        return ServeByteRange(new MemoryStream(data));
       }
     }
 
@@ -188,7 +188,7 @@ namespace AirMediaServer.Service
       {
         return new MemoryStream(data);
       }
-      if (!Win7OrLowerOpsys) 
+      if (!PreVistaOpsys) 
       {
         // Get cached thumbnail for path.
         ThumbnailResult jpegThumbnail = thumbnails.GetThumbnailOrIcon(path, new Size(width, height), ImageFormat.Jpeg, ImageFormat.Png, false);
@@ -212,7 +212,7 @@ namespace AirMediaServer.Service
         MemoryCache.Default.Set(key, data, policy);
 
         // Write thumbnail data.
-        return ResizeAndRateLimitContentStreamObsolete(new MemoryStream(data));
+        return ServeByteRange(new MemoryStream(data));
       }
       else
       {
@@ -220,13 +220,13 @@ namespace AirMediaServer.Service
         try
         {
           // Discover best orientation.
-          if (image.Size.Width < width || image.Size.Height < height) // native: Extremely small photos need to have their aspects scaled, but preserved.
+          if (image.Size.Width < width || image.Size.Height < height) // Extremely small photos need to have their aspects scaled, but preserved.
           {
             width = image.Size.Width;
             height = image.Size.Height;
           }
-          else if ((image.Size.Width > image.Size.Height && width < height) || // native: Landscape photos should be mounted on a horizontal screen, and...
-            (image.Size.Height > image.Size.Width && height < width))          // native: Portrait photos should be mounted on a vertical screen. 
+          else if ((image.Size.Width > image.Size.Height && width < height) || // Landscape photos should be mounted on a horizontal screen, and...
+            (image.Size.Height > image.Size.Width && height < width))          // Portrait photos should be mounted on a vertical screen. 
           {
             Int32 temp = width;
             width = height;
@@ -280,10 +280,10 @@ namespace AirMediaServer.Service
       }
 
       Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-      return ResizeAndRateLimitContentStreamObsolete(stream);
+      return ServeByteRange(stream);
     }
 
-    private static Stream ResizeAndRateLimitContentStreamObsolete(Stream stream)
+    private static Stream ServeByteRange(Stream stream)
     {
       Int64 from = 0, to = -1;
       App.GetAppTracer().TraceData(TraceEventType.Verbose, 0, "Range: {0}", 
@@ -363,10 +363,10 @@ namespace AirMediaServer.Service
 
       Int32 index;
       Int32.TryParse(tsIndex, out index);
-      HlsStreamer broadcast = new HlsStreamer(p, model, usingCell);
+      HlsStreamer streamer = new HlsStreamer(p, model, usingCell);
 
-      Stream stream = broadcast.OpenSegment(id, path, index, bitrate);
-      return ResizeAndRateLimitContentStreamObsolete(stream);
+      Stream stream = streamer.OpenSegment(id, path, index, bitrate);
+      return ServeByteRange(stream);
     }
 
     public Stream Transcode(String id, String p, String model, Int32 usingCell)
@@ -387,9 +387,9 @@ namespace AirMediaServer.Service
         throw new WebFaultException(HttpStatusCode.NotFound);
       }
 
-      HlsStreamer broadcast = new HlsStreamer(p, model, usingCell);
-      Stream stream = broadcast.OpenPlaylist(id, path);
-      return ResizeAndRateLimitContentStreamObsolete(stream);
+      HlsStreamer streamer = new HlsStreamer(p, model, usingCell);
+      Stream stream = streamer.OpenPlaylist(id, path);
+      return ServeByteRange(stream);
     }
 
     public String StopTranscoding(String id, String p, String model, Int32 usingCell)
@@ -457,22 +457,22 @@ namespace AirMediaServer.Service
       if (image.VerticalResolution != image.HorizontalResolution)
       {
         // Scaling value.
-        float maxival = Math.Max(image.VerticalResolution, image.HorizontalResolution);
-        float WIDTH = image.Width; float HEIGHT = image.Height;
+        float maxResolution = Math.Max(image.VerticalResolution, image.HorizontalResolution);
+        float averagedWidth = image.Width; float averagedHeight = image.Height;
 
         // Populate dimensions.
-        if (image.VerticalResolution > image.HorizontalResolution) WIDTH = (image.Width * maxival) / image.HorizontalResolution;
-        else HEIGHT = (image.Height * maxival) / image.VerticalResolution;
+        if (image.VerticalResolution > image.HorizontalResolution) averagedWidth = (image.Width * maxResolution) / image.HorizontalResolution;
+        else averagedHeight = (image.Height * maxResolution) / image.VerticalResolution;
 
         // Adjust bitmap to preserve shape.
-        Bitmap avg = new Bitmap((int)WIDTH, (int)HEIGHT, image.PixelFormat);
-        using (Graphics context = Graphics.FromImage(avg)) context.DrawImage(image, 0, 0, WIDTH, HEIGHT);
+        Bitmap avg = new Bitmap((int)averagedWidth, (int)averagedHeight, image.PixelFormat);
+        using (Graphics context = Graphics.FromImage(avg)) context.DrawImage(image, 0, 0, averagedWidth, averagedHeight);
 
         // Useful for considering aspect ratio.
         image = avg;
       }
 
-      if (width == image.Width && height == image.Height) // native: Return full sized bitmap if requested.
+      if (width == image.Width && height == image.Height) // Return full sized bitmap if requested.
       {
         MemoryStream fullStream = new MemoryStream();
         if (".png".Equals(Path.GetExtension(path).ToLowerInvariant()))
@@ -490,37 +490,37 @@ namespace AirMediaServer.Service
 
         fullStream.Position = 0;
         WebOperationContext.Current.OutgoingResponse.ContentType = ".png".Equals(Path.GetExtension(path).ToLowerInvariant()) ? "image/png" : "image/jpeg";
-        return ResizeAndRateLimitContentStreamObsolete(fullStream);
+        return ServeByteRange(fullStream);
       }
-      else if (image.Width > width || image.Height > height) // native: When the image needs to be cropped...
+      else if (image.Width > width || image.Height > height) // When the image needs to be cropped...
       {
-        Int32 x = 0, y = 0, dw = height, dh = width;
+        Int32 x = 0, y = 0, drawHeight = height, drawWidth = width;
 
-        if (fromFile) // native: Target thumbnail rendering.
+        if (fromFile) // Target thumbnail rendering.
         {
-          if (width > height) // native: Landscape
+          if (width > height) // Landscape
           {
-            dw = image.Height * width / image.Width;
-            y = (height - dw) / 2;                  
+            drawHeight = image.Height * width / image.Width;
+            y = (height - drawHeight) / 2;                  
           }
-          else // native: Portrait
+          else // Portrait
           {
-            dw = height;
-            dh = image.Width * height / image.Height;
-            x = (width - dh) / 2;
+            drawHeight = height;
+            drawWidth = image.Width * height / image.Height;
+            x = (width - drawWidth) / 2;
           }
         }
-        else // native: Larger photo rendering.
+        else // Larger photo rendering.
         {
-          if (width > image.Width) dh = image.Width;
-          dw = image.Height * dh / image.Width;
-          if (dw > height)
+          if (width > image.Width) drawWidth = image.Width;
+          drawHeight = image.Height * drawWidth / image.Width;
+          if (drawHeight > height)
           {
-            dh = image.Width * height / image.Height;
-            dw = height;
+            drawWidth = image.Width * height / image.Height;
+            drawHeight = height;
           }
-          x = (width - dh) / 2;
-          y = (height - dw) / 2;
+          x = (width - drawWidth) / 2;
+          y = (height - drawHeight) / 2;
         }
 
         using (Bitmap full = new Bitmap(width, height))
@@ -531,7 +531,7 @@ namespace AirMediaServer.Service
             context.SmoothingMode = SmoothingMode.HighQuality;
             context.PixelOffsetMode = PixelOffsetMode.HighQuality;
             context.CompositingQuality = CompositingQuality.HighQuality;
-            context.DrawImage(image, x, y, dh, dw);
+            context.DrawImage(image, x, y, drawWidth, drawHeight);
           }
 
           // Save bitmap to cache.
@@ -552,7 +552,7 @@ namespace AirMediaServer.Service
           // Write thumbnail data.
           thumbnailStream.Position = 0;
           WebOperationContext.Current.OutgoingResponse.ContentType = ".png".Equals(Path.GetExtension(path).ToLowerInvariant()) ? "image/png" : "image/jpeg";
-          return ResizeAndRateLimitContentStreamObsolete(thumbnailStream);
+          return ServeByteRange(thumbnailStream);
         }
       }
       else
@@ -600,7 +600,7 @@ namespace AirMediaServer.Service
           // Write thumbnail data.
           thumbnailStream.Position = 0;
           WebOperationContext.Current.OutgoingResponse.ContentType = ".png".Equals(Path.GetExtension(path).ToLowerInvariant()) ? "image/png" : "image/jpeg";
-          return ResizeAndRateLimitContentStreamObsolete(thumbnailStream);
+          return ServeByteRange(thumbnailStream);
         }
       }
     }
