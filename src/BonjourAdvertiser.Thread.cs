@@ -16,7 +16,7 @@ internal sealed partial class BonjourAdvertiser
 	/// </summary>
 	private void ThreadEntryPoint(object port) {
 		browseManager = new DNSSDEventManager();
-		browseManager.ServiceRegistered += new ServiceRegisteredEventHandler(RegisterService);
+		browseManager.ServiceRegistered += new ServiceRegisteredEventHandler(Service_ServiceRegistered);
 		browseManager.ServiceFound += new ServiceFoundEventHandler(Service_ServiceFound);
 
 		DNSSDService service = new DNSSDService();

@@ -9,7 +9,7 @@ internal sealed partial class BonjourAdvertiser:IDisposable
 	private Bonjour.DNSSDEventManager browseManager;
 	private Bonjour.DNSSDService browseService;
 	private Bonjour.DNSSDService registrar;
-	private Thread testThread;
+	private Thread advertiserThread;
 	private bool isActive;
 
 	/// <summary>
@@ -17,10 +17,10 @@ internal sealed partial class BonjourAdvertiser:IDisposable
 	/// first check.
 	/// </summary>
 	public BonjourAdvertiser(ushort port) {
-		if (testThread == null) {
+		if (advertiserThread == null) {
 			SetRunning(true);
-			testThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(ThreadEntryPoint));
-			testThread.Start( port );
+			advertiserThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(ThreadEntryPoint));
+			advertiserThread.Start( port );
 		}
 	}
 	internal bool IsRunning() {
@@ -30,7 +30,7 @@ internal sealed partial class BonjourAdvertiser:IDisposable
 		isActive = value;
 	}
 
-	void RegisterService(DNSSDService service, RegistrationArgs args) {
+	void Service_ServiceRegistered(DNSSDService service, RegistrationArgs args) {
 		if (this.registrar != null) {
 			this.registrar = null;
 		}
@@ -58,7 +58,7 @@ internal sealed partial class BonjourAdvertiser:IDisposable
 		SetRunning( false );
 		// Join(0) does not wait for the thread; it relies on the running flag being cleared so the
 		// thread exits.
-		testThread.Join(0);
+		advertiserThread.Join(0);
 	}
 
 	public void Dispose() {

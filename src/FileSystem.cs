@@ -39,7 +39,7 @@ public sealed class MediaEntry
     private string description;
     private bool isRemovable;
     private DriveType driveType;
-    private ShareType folderType;
+    private ShareType shareType;
 
     public MediaEntry()
     {
@@ -105,8 +105,8 @@ public sealed class MediaEntry
 
     public ShareType ShareType
     {
-        get { return folderType; }
-        set { folderType = value; }
+        get { return shareType; }
+        set { shareType = value; }
     }
 
     public string FolderPath

@@ -14,7 +14,7 @@ using TCMPortMapper;
 /// </summary>
 sealed class PortMapper : IDisposable
 {
-    private static PortMapper signleton;
+    private static PortMapper singleton;
 
     private string statusMessage;
     private string externalIpAddress;
@@ -54,12 +54,12 @@ sealed class PortMapper : IDisposable
     /// </summary>
     internal static PortMapper GetInstance()
     {
-        if (signleton == null)
+        if (singleton == null)
         {
-            signleton = new PortMapper();
+            singleton = new PortMapper();
         }
 
-        return signleton;
+        return singleton;
     }
 
     internal string GetStatusMessage()

@@ -114,13 +114,12 @@ sealed class DirectoryScanner
     }
 
     /// <summary>
-    /// Works like ListDirectories but keeps entries without the Directory attribute; the list named
-    /// folders holds file paths here.
+    /// Works like ListDirectories but keeps entries without the Directory attribute.
     /// </summary>
     internal static List<string> ListFiles(string directory)
     {
-        // Initialize our subdirectory list
-        List<string> folders = new List<string>();
+        // Initialize our file list
+        List<string> files = new List<string>();
 
         // Trim down our path.
         directory = directory.Trim();
@@ -158,7 +157,7 @@ sealed class DirectoryScanner
                         && (findData.Attributes & FileAttributeFlags.System) != FileAttributeFlags.System
                         && (findData.Attributes & FileAttributeFlags.ReparsePoint) != FileAttributeFlags.ReparsePoint
                         && findData.FileName != "." && findData.FileName != "..")
-                        folders.Add(path + findData.FileName);
+                        files.Add(path + findData.FileName);
                 } while (FileSearchNative.FindNextFile(hFindFile, out findData));
             }
 
@@ -182,13 +181,13 @@ sealed class DirectoryScanner
                             && (findData.Attributes & FileAttributeFlags.System) != FileAttributeFlags.System
                             && (findData.Attributes & FileAttributeFlags.ReparsePoint) != FileAttributeFlags.ReparsePoint
                             && findData.FileName != "." && findData.FileName != "..")
-                            folders.Add(path + findData.FileName);
+                            files.Add(path + findData.FileName);
                     } while (FileSearchNative.FindNextFile(hFindFile, out findData));
                 }
             }
         }
-        folders.Sort();
-        return folders;
+        files.Sort();
+        return files;
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ namespace AirMediaServer.Model
         /// Ticks of the Unix epoch in UTC, subtracted so LastModified comes out in whole seconds
         /// since 1970.
         /// </summary>
-        private static long appleDateTimeTicks = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
+        private static long unixEpochTicks = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
         private string subtitle;
 
         public String PlayListIdentifier;
@@ -84,8 +84,8 @@ namespace AirMediaServer.Model
         /// Count is subfolders plus supported media files; any failure is swallowed and leaves the
         /// count at -1.
         /// </summary>
-        internal void ProcessItemCount(object a) {
-            var item = a as FileSystemItem;
+        internal void ProcessItemCount(object state) {
+            var item = state as FileSystemItem;
             try {
                 item.ItemCount = 0
                     + DirectoryScanner.ListDirectories(item.FilePath).Count
@@ -101,7 +101,7 @@ namespace AirMediaServer.Model
                 if (lastModified == -1) {
                     // Both the write time and the epoch ticks are UTC. Example: 1970-01-02 00:00 UTC
                     // gives 864000000000 ticks / 10000000 = 86400.
-                    lastModified = (new FileInfo(FilePath).LastWriteTimeUtc.Ticks - appleDateTimeTicks)
+                    lastModified = (new FileInfo(FilePath).LastWriteTimeUtc.Ticks - unixEpochTicks)
                         / 10000000L;
                 }
                 return lastModified;
