@@ -66,9 +66,9 @@ internal sealed class RegistrySettings {
 			max /= 2; // ffmpeg doesn't scale linearly at a certain point
 		if (max == 0)
 			max = 1;
-		valueMap["MaxCore"] = (Int32)max;
-		valueMap["BitrateOver3G"] = (Int32)320;
-		valueMap["BitrateOverExternalWiFi"] = (Int32)640;
+		valueMap["MaxCore"] = max;
+		valueMap["BitrateOver3G"] = 320;
+		valueMap["BitrateOverExternalWiFi"] = 640;
 	}
 
 	/// <summary>

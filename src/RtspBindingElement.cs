@@ -20,8 +20,7 @@ sealed class RtspBindingElement : HttpTransportBindingElement
 
     public override bool CanBuildChannelListener<TChannel>(System.ServiceModel.Channels.BindingContext context)
     {
-        bool value = base.CanBuildChannelListener<TChannel>(context);
-        return value;
+        return base.CanBuildChannelListener<TChannel>(context);
     }
 
     public override bool CanBuildChannelFactory<TChannel>(System.ServiceModel.Channels.BindingContext context)
@@ -41,7 +40,6 @@ sealed class RtspBindingElement : HttpTransportBindingElement
 
     public override T GetProperty<T>(System.ServiceModel.Channels.BindingContext context)
     {
-        T value = base.GetProperty<T>(context);
-        return value;
+        return base.GetProperty<T>(context);
     }
 }

@@ -33,7 +33,7 @@ namespace AirMediaServer
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            App.appTracer.TraceEvent(TraceEventType.Critical, 0, "CurrentDomain_UnhandledException: {0}", (Exception)e.ExceptionObject);
+            App.appTracer.TraceEvent(TraceEventType.Critical, 0, "CurrentDomain_UnhandledException: {0}", e.ExceptionObject);
         }
 
         private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
@@ -309,12 +309,10 @@ namespace AirMediaServer
                 RegistrySettings.GetInstance().LoadShares();
 
                 // Create ServiceHosts
-                Type browseServiceTipe = typeof(Service.BrowseService);
                 // Both hosts listen on the configured port and are told apart only by their
                 // /AMS/Browse and /AMS/Content paths.
-                browseHost = new ServiceHost(browseServiceTipe, new Uri[1] { new Uri(string.Format(CultureInfo.InvariantCulture, "http://localhost:{0}/AMS/Browse", RegistrySettings.GetInstance().Port)) });
-                Type contentServiceTipe = typeof(Service.ContentService);
-                contentHost = new ServiceHost(contentServiceTipe, new Uri[1] { new Uri(string.Format(CultureInfo.InvariantCulture, "http://localhost:{0}/AMS/Content", RegistrySettings.GetInstance().Port)) });
+                browseHost = new ServiceHost(typeof(Service.BrowseService), new Uri[1] { new Uri(string.Format(CultureInfo.InvariantCulture, "http://localhost:{0}/AMS/Browse", RegistrySettings.GetInstance().Port)) });
+                contentHost = new ServiceHost(typeof(Service.ContentService), new Uri[1] { new Uri(string.Format(CultureInfo.InvariantCulture, "http://localhost:{0}/AMS/Content", RegistrySettings.GetInstance().Port)) });
 
                 // Create the Transfer Modes
                 WebHttpBinding webHttp = new WebHttpBinding();
@@ -342,8 +340,7 @@ namespace AirMediaServer
 
                 // Create the Web service
                 contentHost.AddServiceEndpoint(typeof(Service.IContentService), webHttpStreaming, string.Empty).Behaviors.Add(new WebHttpBehavior());
-                WebHttpBehavior ep3 = new WebHttpBehavior();
-                browseHost.AddServiceEndpoint(typeof(Service.IBrowseService), webHttp, string.Empty).Behaviors.Add(ep3);
+                browseHost.AddServiceEndpoint(typeof(Service.IBrowseService), webHttp, string.Empty).Behaviors.Add(new WebHttpBehavior());
 
                 // Start the ServiceHost
                 browseHost.Open();

@@ -552,8 +552,6 @@ namespace AirMediaServer
         /// </summary>
         private void switchPage(PortDataWizardPage oldPage, PortDataWizardPage newPage)
         {
-            PortDataWizardPage newPage2 = newPage;
-
             Storyboard story1stHalf = new Storyboard();
             DoubleAnimation pageOutAnimation = new DoubleAnimation 
             {
@@ -569,7 +567,7 @@ namespace AirMediaServer
             // they are raised here.
             pageOutAnimation.Completed += delegate(object o, EventArgs p)
             {
-                Page = newPage2;
+                Page = newPage;
 
                 OnPropertyChanged("CancelButtonVisibility");
                 OnPropertyChanged("CloseButtonVisibility");
