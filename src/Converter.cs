@@ -385,16 +385,16 @@ public sealed class Converter : IDisposable
 
         Debug.WriteLine(string.Format(CultureInfo.InvariantCulture, "Launching FFMpeg with command line: {0}", arguments));
 
-        ProcessStartInfo info2 = new ProcessStartInfo(ffmpeg, arguments);
-        info2.UseShellExecute = false;
-        info2.CreateNoWindow = true;
-        info2.LoadUserProfile = false;
+        ProcessStartInfo ffmpegStartInfo = new ProcessStartInfo(ffmpeg, arguments);
+        ffmpegStartInfo.UseShellExecute = false;
+        ffmpegStartInfo.CreateNoWindow = true;
+        ffmpegStartInfo.LoadUserProfile = false;
         // Stdout is not read asynchronously because the worker thread copies it as raw bytes, and
         // mixing BeginOutputReadLine with that stream read throws.
-        info2.RedirectStandardInput = false;
-        info2.RedirectStandardOutput = true;
-        info2.RedirectStandardError = true;
-        info2.WorkingDirectory = GetOutputDirectory();
+        ffmpegStartInfo.RedirectStandardInput = false;
+        ffmpegStartInfo.RedirectStandardOutput = true;
+        ffmpegStartInfo.RedirectStandardError = true;
+        ffmpegStartInfo.WorkingDirectory = GetOutputDirectory();
 
         try
         {
@@ -413,7 +413,7 @@ public sealed class Converter : IDisposable
                 }
             }
 
-            ffMpegProcess = Process.Start(info2);
+            ffMpegProcess = Process.Start(ffmpegStartInfo);
             ffMpegProcess.Exited += new EventHandler(ffMpegProcess_Exited);
             // Stderr lines refresh the activity time and are traced, except progress lines
             // starting with "frame=".

@@ -72,7 +72,7 @@ internal sealed class HlsStreamer {
 	/// was active in the last 30 seconds, then answers 404 if the file is still missing.
 	/// </summary>
 	internal Stream OpenSegment(string path, string fileKey, int index, int httpBitrate) {
-		string targetFilePath = OnNewSegmentEndRequested(path, fileKey, index, true, httpBitrate);
+		string targetFilePath = RequestSegment(path, fileKey, index, true, httpBitrate);
 		try {
 			// wait for file
 			int count = 0;
@@ -107,7 +107,7 @@ internal sealed class HlsStreamer {
 		throw new WebFaultException(System.Net.HttpStatusCode.NotFound);
 	}
 
-	private string OnNewSegmentEndRequested(string path, string fileKey, int index, bool trackRequested, int httpBitrate) {
+	private string RequestSegment(string path, string fileKey, int index, bool trackRequested, int httpBitrate) {
 
 		string fileName = "video-" + httpBitrate;
 		// Each stream and bitrate gets its own folder under %TEMP%\AMS, and segments are named
@@ -205,7 +205,7 @@ internal sealed class HlsStreamer {
 		int httpBitrate = MediaFormats.GetMaxVideoBitrate(clientUserAgent, deviceModel, usingCell);
 		// Starts transcoding segment 1 before the playlist is returned, so the first segment fetch
 		// finds the work already under way.
-		OnNewSegmentEndRequested(path, fileKey, 1, false, httpBitrate);
+		RequestSegment(path, fileKey, 1, false, httpBitrate);
 		double duration = MediaFormats.GetVideoSource(fileKey, clientUserAgent).TotalDuration().TotalSeconds;
 		return BuildPlaylist(path, duration, httpBitrate, uniqueId, deviceModel, usingCell, clientUserAgent);
 	}
@@ -383,10 +383,10 @@ internal sealed class HlsStreamer {
 				record.SetConverterKey(info);
 				record.SetDelay(delay);
 				record.SetClientKey(clientKey);
-				TranscodingThreadStopped(record);
+				StopAfterDelay(record);
 				return;
 			}
-			Thread t = new Thread(new ParameterizedThreadStart(TranscodingThreadStopped));
+			Thread t = new Thread(new ParameterizedThreadStart(StopAfterDelay));
 			EntryRecord pending = new EntryRecord();
 			pending.SetConverterKey(info);
 			pending.SetDelay(delay);
@@ -416,10 +416,10 @@ internal sealed class HlsStreamer {
 				record.SetConverterKey(info);
 				record.SetDelay(delay);
 				record.SetClientKey(clientKey);
-				TranscodingThreadStopped(record);
+				StopAfterDelay(record);
 				return;
 			}
-			Thread t = new Thread(new ParameterizedThreadStart(TranscodingThreadStopped));
+			Thread t = new Thread(new ParameterizedThreadStart(StopAfterDelay));
 			EntryRecord pending = new EntryRecord();
 			pending.SetConverterKey(info);
 			pending.SetDelay(delay);
@@ -462,7 +462,7 @@ internal sealed class HlsStreamer {
 	}
 
 	// this will continue on with the new thread for a specific bitrate
-	private static void TranscodingThreadStopped(object pack) {
+	private static void StopAfterDelay(object pack) {
 		EntryRecord typedPack = pack as EntryRecord;
 
 		// wait a small delay first
