@@ -52,7 +52,7 @@ public class MediaFormatsTests
     }
 
     [Fact]
-    public void PreloadFlagsReadTheBitrateSettings()
+    public void CellAndExternalFlagsReadTheBitrateSettings()
     {
         RegistrySettings settings = RegistrySettings.GetInstance();
         settings.SetBitrateOver3G(111);
