@@ -346,7 +346,6 @@ internal sealed class HlsStreamer {
 
 	{
 		Converter converter = state as Converter;
-		converter.GetOutputDirectory();
 		try {
 			converter.Dispose();
 		}

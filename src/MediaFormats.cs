@@ -1180,7 +1180,7 @@ public sealed class MediaFormats
 
                 try
                 {
-                    pv = (object)pi.GetValue(o, null);
+                    pv = pi.GetValue(o, null);
                 }
                 catch
                 {

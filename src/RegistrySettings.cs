@@ -199,7 +199,7 @@ internal sealed class RegistrySettings {
 			if (defaultValue != null) {
 				Type defaultType = defaultValue.GetType();
 				if (defaultType == typeof(bool))
-					return (((int)reg.GetValue(key, defaultValue) == 1)) ? true : false;
+					return (int)reg.GetValue(key, defaultValue) == 1;
 				return reg.GetValue(key, defaultValue);
 			}
 			else

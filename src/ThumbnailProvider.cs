@@ -406,8 +406,8 @@ internal sealed class ThumbnailProvider
                         }
 
                         Size sourceSize = source.Size;
-                        float scaleX = (float)size.Width / (float)sourceSize.Width;
-                        float scaleY = (float)size.Height / (float)sourceSize.Height;
+                        float scaleX = (float)size.Width / sourceSize.Width;
+                        float scaleY = (float)size.Height / sourceSize.Height;
 
                         // Crop fills the target and trims the source's longer side, centred.
                         // Example: 400x200 source into 100x100 gives scaleX 0.25 and scaleY 0.5,
@@ -500,12 +500,12 @@ internal sealed class ThumbnailProvider
         {
             if (size.Width > size.Height)
             {
-                size.Height = (int)(256f * ((float)size.Height / (float)size.Width));
+                size.Height = (int)(256f * ((float)size.Height / size.Width));
                 size.Width = 256;
             }
             else
             {
-                size.Width = (int)(256f * ((float)size.Width / (float)size.Height));
+                size.Width = (int)(256f * ((float)size.Width / size.Height));
                 size.Height = 256;
             }
         }

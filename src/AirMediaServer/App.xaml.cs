@@ -200,7 +200,7 @@ namespace AirMediaServer
             // mapping and its instance lock.
             if (App.IsRestartRequested())
             {
-                using (Process restartProc = Process.Start(Application.ResourceAssembly.Location, App.GetRestartArguments()))
+                using (Process.Start(Application.ResourceAssembly.Location, App.GetRestartArguments()))
                 {
                 }
             }
