@@ -71,8 +71,8 @@ internal sealed class HlsStreamer {
 	/// about 200 polls (roughly 60 seconds), unless the converter is at most 6 segments behind and
 	/// was active in the last 30 seconds, then answers 404 if the file is still missing.
 	/// </summary>
-	internal Stream OpenSegment(string path, string fileKey, int index, int httpBitrate) {
-		string targetFilePath = RequestSegment(path, fileKey, index, true, httpBitrate);
+	internal Stream OpenSegment(string itemId, string filePath, int index, int httpBitrate) {
+		string targetFilePath = RequestSegment(itemId, filePath, index, true, httpBitrate);
 		try {
 			// wait for file
 			int count = 0;
@@ -103,11 +103,11 @@ internal sealed class HlsStreamer {
 			WebOperationContext.Current.OutgoingResponse.ContentType = "video/MP4V-ES";
 			return new FileStream(targetFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
 		}
-		App.GetAppTracer().TraceEvent(TraceEventType.Error, 0, "Transcoding segment not ready: {0}, {1}@{2}", path, index, httpBitrate);
+		App.GetAppTracer().TraceEvent(TraceEventType.Error, 0, "Transcoding segment not ready: {0}, {1}@{2}", itemId, index, httpBitrate);
 		throw new WebFaultException(System.Net.HttpStatusCode.NotFound);
 	}
 
-	private string RequestSegment(string path, string fileKey, int index, bool trackRequested, int httpBitrate) {
+	private string RequestSegment(string itemId, string filePath, int index, bool trackRequested, int httpBitrate) {
 
 		string fileName = "video-" + httpBitrate;
 		// Each stream and bitrate gets its own folder under %TEMP%\AMS, and segments are named
@@ -119,7 +119,7 @@ internal sealed class HlsStreamer {
 		string nextTargetFileSegment = Path.Combine(outputPath, String.Format(CultureInfo.InvariantCulture, "{0}-{1}.ts", fileName, (index + 1))); ;
 
 		// is there a segment after this one?
-		ImageDimensions media = ImageDimensions.ProbeFile(fileKey);
+		ImageDimensions media = ImageDimensions.ProbeFile(filePath);
 		// Segments are 5 seconds long and numbered from 1. Example: a 23 s source has segments 1 to
 		// 5, so indexes up to 4 have a next one, since 4 < 23/5 = 4.6 but 5 is not.
 		bool hasNextSegment = (index < media.TotalDuration().TotalSeconds / 5);
@@ -152,7 +152,7 @@ internal sealed class HlsStreamer {
 					DateTime now = DateTime.Now;
 					TimeSpan timeDiff = now.Subtract(converter.GetLastActivity());
 					if (timeDiff.TotalSeconds <= 30) {
-						App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Converter exists for user. {0}, index: {1}@{2}, wait: {3}", path, index, httpBitrate, trackRequested);
+						App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Converter exists for user. {0}, index: {1}@{2}, wait: {3}", itemId, index, httpBitrate, trackRequested);
 						restartTranscode = false;
 					}
 					else {
@@ -170,14 +170,14 @@ internal sealed class HlsStreamer {
 			// Still under the lock, so two requests that both decide to restart start one converter.
 			if (restartTranscode) {
 				if (ConverterExists(httpBitrate)) {
-					App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Restarting transcoding for {0}, index: {1}@{2}, wait: {3}", path, index, httpBitrate, trackRequested);
+					App.GetAppTracer().TraceEvent(TraceEventType.Information, 0, "Restarting transcoding for {0}, index: {1}@{2}, wait: {3}", itemId, index, httpBitrate, trackRequested);
 					DeleteConverter(uniqueId + "-" + httpBitrate, false);
 				}
 				// this is intended only to reset the GCed temp dir.
 				GC.Collect();
 				// Starts encoding at (index - 1) * 5 seconds, so index 1 begins at 0 s, and produces
 				// segments numbered from index onward.
-				Converter converter = new Converter(fileKey, clientUserAgent, deviceModel, usingCell, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
+				Converter converter = new Converter(filePath, clientUserAgent, deviceModel, usingCell, fileName, outputPath, (index - 1) * 5, index, 5, httpBitrate, uniqueId, clientIPAddress);
 				converter.AddDisposeHandler(new ConverterCallback(this.ConversionEndedHandler));
 				this.AddConverter(converter);
 			}
@@ -201,26 +201,26 @@ internal sealed class HlsStreamer {
 		}
 	}
 
-	internal Stream OpenPlaylist(string path, string fileKey) {
+	internal Stream OpenPlaylist(string itemId, string filePath) {
 		int httpBitrate = MediaFormats.GetMaxVideoBitrate(clientUserAgent, deviceModel, usingCell);
 		// Starts transcoding segment 1 before the playlist is returned, so the first segment fetch
 		// finds the work already under way.
-		RequestSegment(path, fileKey, 1, false, httpBitrate);
-		double duration = MediaFormats.GetVideoSource(fileKey, clientUserAgent).TotalDuration().TotalSeconds;
-		return BuildPlaylist(path, duration, httpBitrate, uniqueId, deviceModel, usingCell, clientUserAgent);
+		RequestSegment(itemId, filePath, 1, false, httpBitrate);
+		double duration = MediaFormats.GetVideoSource(filePath, clientUserAgent).TotalDuration().TotalSeconds;
+		return BuildPlaylist(itemId, duration, httpBitrate, uniqueId, deviceModel, usingCell, clientUserAgent);
 	}
 
-	private static Stream BuildPlaylist(string path, double duration, int httpBitrate, string uid, string model, int usingCell, string requestUserAgent) {
+	private static Stream BuildPlaylist(string itemId, double duration, int httpBitrate, string uid, string model, int usingCell, string requestUserAgent) {
 		// Example: 23 s gives 4 full 5 s entries and a last entry of 3 s at index 5.
 		int segmentCount = (int)(duration / 5);
 		StringBuilder playlist = new StringBuilder(String.Format(CultureInfo.InvariantCulture, "#EXTM3U\r\n#EXT-X-TARGETDURATION:{0}\r\n", 5));
 		int index = 1;
 		for (; index < segmentCount + 1; index++) {
-			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", 5, MediaFormats.BuildStreamUrl(path, index, httpBitrate, uid, model, usingCell, requestUserAgent));
+			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", 5, MediaFormats.BuildStreamUrl(itemId, index, httpBitrate, uid, model, usingCell, requestUserAgent));
 		}
 		// the last segment holds what is left over
 		if (duration % 5 > 0) {
-			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", (int)(duration % 5), MediaFormats.BuildStreamUrl(path, index, httpBitrate, uid, model, usingCell, requestUserAgent));
+			playlist.AppendFormat("#EXTINF:{0},\r\n{1}\r\n", (int)(duration % 5), MediaFormats.BuildStreamUrl(itemId, index, httpBitrate, uid, model, usingCell, requestUserAgent));
 		}
 		playlist.Append("#EXT-X-ENDLIST\r\n");
 		WebOperationContext.Current.OutgoingResponse.ContentType = "application/x-mpegURL";
