@@ -61,7 +61,7 @@ public sealed class Converter : IDisposable
         SetLastActivity(DateTime.Now);
         segmenterProcess = null;
         ffMpegProcess = null;
-        // inFirstSegmentIndex is used a second time here. It becomes the segmenter's last argument,
+        // inFirstSegmentIndex is used again here. It becomes the segmenter's last argument,
         // so it has to be set before LaunchSegmenter runs.
         SetFirstSegmentIndex(inFirstSegmentIndex);
         LastSegmentIndex(inFirstSegmentIndex);
